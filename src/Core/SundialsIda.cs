@@ -3,8 +3,8 @@ namespace AdvancedDae.Core
     /// <summary>Selects the linear-algebra strategy used by the SUNDIALS IDA adapter.</summary>
     public enum IdaLinearSolver
     {
-        /// <summary>Auto: let the adapter choose the linear solver.</summary>
-        Auto,
+        /// <summary>Automatic: let the adapter choose the linear solver.</summary>
+        Automatic,
         /// <summary>Dense Newton-matrix solve inside IDA.</summary>
         Dense,
         /// <summary>SPGMR (matrix-free Krylov) linear solver.</summary>

@@ -289,7 +289,7 @@ namespace AdvancedDae.SMathPlugin
         /// </summary>
         static IdaLinearSolver ReadLinearSolver(string? method) => (method ?? "").ToLowerInvariant() switch
         {
-            "auto" => IdaLinearSolver.Auto, "dense" => IdaLinearSolver.Dense,
+            "auto" => IdaLinearSolver.Automatic, "dense" => IdaLinearSolver.Dense,
             "gmres" => IdaLinearSolver.Gmres, "bicgstab" => IdaLinearSolver.BiCgStab,
             _ => throw new ArgumentException("LinearSolver для IDA: auto, dense, gmres или bicgstab.")
         };
