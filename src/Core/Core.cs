@@ -307,6 +307,7 @@ throw new InvalidOperationException();
 
 public sealed class Expr
 {
+internal const double Epsilon=2.220446049250313e-16;
 internal enum Kind
 {
 Number=0,

@@ -155,7 +155,7 @@ namespace AdvancedDae.SMathPlugin
             // not each run separately.
             Func<bool> cancellationRequested = () =>
             {
-                if (watch.Elapsed > options.MaximumTime)
+                if (watch.Elapsed.TotalSeconds > configuration.MaxSeconds)
                     timeExpired = true;
                 return timeExpired;
             };
@@ -165,11 +165,11 @@ namespace AdvancedDae.SMathPlugin
                 if (cancellationRequested())
                     throw new OperationCanceledException();
             };
-            Func<double, double> tighten = value => VerificationTolerance(value, divisor);
+            Func<double, double> tighten = value => value / divisor;
             Func<string, string, Solution> run = (ru, en) =>
             {
                 checkCancellation();
-                Solution solution = Solver.Integrate(worksheet.Model, start, end, worksheet.Initial, options);
+                Solution solution = Solver.Solve(worksheet.Model, start, end, worksheet.Initial, options);
                 checkCancellation();
                 return solution;
             };
@@ -226,7 +226,7 @@ namespace AdvancedDae.SMathPlugin
             if (verificationCells > configuration.MaxResultCells)
                 throw new ArgumentException(say("Отчёт DAEVerify превышает MaxResultCells.", "The DAEVerify report exceeds MaxResultCells."));
             checkCancellation();
-            var evaluators = worksheet.Outputs.Select(output => WorksheetModel.Evaluator(output.Item1, output.Item2, worksheet.Model, worksheet.Independent)).ToArray();
+            var evaluators = worksheet.Outputs.Select(new bl { say = say, axis = axis, worksheet = worksheet }.CompileVariable).ToArray();
             double[] worst = new double[evaluators.Length];
             double[] worstBaseline = new double[evaluators.Length], worstTighter = new double[evaluators.Length], worstTime = new double[evaluators.Length];
             int sharedPoints = 0, originalIndex = 0, tighterIndex = 0;

@@ -143,8 +143,19 @@ namespace AdvancedDae.SMathPlugin {
                     for (int i = 0; i < names.Length; i++) scoped.AddDefinition(names[i], ScenarioParameterEntry(parameters[i], WorksheetModel.UnitOf(parameters[i].obj))); solving = true;
                     // The finally block clears the flag and copies dependencies recorded during
                     // the solve to the outer store, even when the solve fails.
-                    try { return CheckTrajectory(Solve(model, scoped, cancel, null)); } finally { solving = false; context.RegionDependencies.AddRange(scoped.RegionDependencies); }
+                    try { return CheckTrajectory(AdvancedDaePlugin.Solve(model, scoped, cancel, null)); } finally { solving = false; context.RegionDependencies.AddRange(scoped.RegionDependencies); }
                 }
+            }
+            /// <summary>
+            /// Solves with one parameter value and samples the series at each measurement time:
+            /// row j holds that time and the series value, in the trajectory's units.
+            /// </summary>
+            internal TMatrix Solve(TNumber parameter, string series, Action tick, BaseEntry[] times, BaseEntry[] values, out MItem unit) {
+                var view = new DynamicsView(Evaluate(new[] { parameter }, () => { tick(); return false; }), context);
+                int column = view.Find(series); unit = view.Unit(column);
+                var table = new TNumber[times.Length, 2];
+                for (int j = 0; j < times.Length; j++) { tick(); table[j, 0] = WorksheetModel.Scalar(times[j].ToDouble(), view.Unit(0)); table[j, 1] = WorksheetModel.Scalar(view.At(column, times[j].ToDouble()), unit); }
+                return new TMatrix(table);
             }
         }
 

@@ -175,7 +175,7 @@ namespace AdvancedDae.SMathPlugin {
 				// bottom for X labels. Too small an area draws nothing.
 				int n = values.GetLength(0); var area = new RectangleF(64, 10, chart.Width - 85, chart.Height - 38); if(area.Width < 4 || area.Height < 4) return;
 				int[] rows = Enumerable.Range(0, n).Where(i => units![0, x].obj.UnitCompatibleWith(units[0, x].obj) && units[0, y].obj.UnitCompatibleWith(units[0, y].obj)).ToArray();
-				double[] xv = rows.Select(i => Cell(values, i, x).ToDouble()).ToArray(), yv = rows.Select(i => Cell(values, i, y).ToDouble()).ToArray();
+				double[] xv = rows.Select(i => Cell(values, i, x)).ToArray(), yv = rows.Select(i => Cell(values, i, y)).ToArray();
 				double x0 = xv.Min(), x1 = xv.Max(), y0 = yv.Min(), y1 = yv.Max();
 				using(var border = new Pen(ForeColor)) using(var series = new Pen(dark.Checked ? Color.DeepSkyBlue : Color.RoyalBlue, 2)) using(var text = new SolidBrush(ForeColor)) {
 					args.Graphics.DrawRectangle(border, area.X, area.Y, area.Width, area.Height);

@@ -71,6 +71,15 @@ namespace AdvancedDae.SMathPlugin
 
         private sealed partial class bl
         {
+            internal Func<string, string, string> say;
+
+            internal MSym.MItem axis;
+
+            internal WorksheetModel worksheet;
+        }
+
+        private sealed partial class bl
+        {
             internal MNum.TNumber ToAxisNumber(double t)
             {
                 return WorksheetModel.Scalar(t, axis);
@@ -133,7 +142,7 @@ namespace AdvancedDae.SMathPlugin
             internal double[] BoundaryResiduals(double[] a, double[] b)
             {
                 // Residuals may be negative, so the non-negative check is turned off for each one.
-                return DynamicsVector(DynamicsCall(boundary, context, ToStateMatrix(a), ToStateMatrix(b)), "краевые невязки").Select((MNum.TNumber v) => OptionNumber(v, null, "краевая невязка", nonNegative: false)).ToArray();
+                return DynamicsVector(DynamicsCall(boundary, context, new[] { ToStateMatrix(a), ToStateMatrix(b) }), "краевые невязки").Select((MNum.TNumber v) => OptionNumber(v, null, "краевая невязка", allowZero: false)).ToArray();
             }
 
             internal void ThrowIfCancellationRequested()

@@ -35,22 +35,14 @@ public sealed partial class AdvancedDaePlugin : IPluginLowLevelEvaluationFast, I
         // product in long so it cannot overflow int.
         if (intervals * (1L + config.Solver.OutputIntervals) * (model.Outputs.Count + model.EquationUnits.Length + 1) > config.MaxResultCells)
             throw new ArgumentException("Уменьшите OutputIntervals для краевой задачи.");
-        bool timeExpired = false;
-        config.Solver.CancellationRequested = () => {
-            if (context.Cancel || context.ActionAborted) return true;
-            if (config.MaximumTime == 0) return false;
-            // MaximumTime 0 means no limit, and a negative value expires at the first poll. The
-            // flag lets the catch below tell a time-out apart from a user abort.
-            if (config.MaximumTime <= 0 || check.Elapsed.TotalSeconds >= config.MaximumTime) timeExpired = true;
-            return timeExpired;
-        };
-        var target = DynamicsFunction(args[5], 2, context);
+        var bounds = new BoundaryScope { check = check, config = config, context = context, model = model, boundary = DynamicsFunction(args[5], 2, context), axis = axis };
+        config.Solver.CancellationRequested = bounds.IsStopped;
         try {
-            TNumber Segment(Solution segment) => WithSavedModels(ContinuationDiagnostics(Trajectory(segment, model, context), segment.Dense), DynamicsTransition.SavedModels(model.Model));
+            var results = new ResultScope { columns = model.Outputs.Count + model.EquationUnits.Length + 1, boundaryScope = bounds };
+            TNumber Segment(Solution segment) => results.EncodePath(segment);
             var segments = DynamicsAnalysis.BoundaryValue(model.Model, start.ToDouble(), end.ToDouble(), model.Initial,
-                (estimate, time) => { WorksheetModel.RequireScalar(target(estimate, time).obj, "F(решение,конец)"); return target(estimate, time); }, intervals, config.Solver, Math.Max(1e-10, config.Solver.RelativeTolerance));
-            int columns = model.Outputs.Count + model.EquationUnits.Length + 1;
-            long total = segments.Sum(s => (long)s.Times.Length * (columns + s.Residual.Length + (s.Multipliers == null ? 0 : s.Multipliers.Length)));
+                bounds.BoundaryResiduals, intervals, config.Solver, Math.Max(1e-10, config.Solver.RelativeTolerance));
+            long total = segments.Sum(results.CellCount);
             if (total > config.MaxResultCells) throw new ArgumentException("Превышен MaxResultCells краевой задачи.");
             // The cells left over are split evenly across segments. For example, (500000 − 200000)
             // / 3 gives 100000. The subtraction is non-negative because of the check above.
@@ -62,7 +54,7 @@ public sealed partial class AdvancedDaePlugin : IPluginLowLevelEvaluationFast, I
                 result = JoinTrajectories(CheckTrajectory(result), CheckTrajectory(Segment(next)));
             }
             return result;
-        } catch (OperationCanceledException) when (timeExpired) { throw new ArgumentException("Пристрелка остановлена по MaximumTime."); }
+        } catch (OperationCanceledException) when (bounds.timeExpired) { throw new ArgumentException("Пристрелка остановлена по MaximumTime."); }
     }
     static void AddCheckpointTerms(List<TermInfo> terms, SessionProfile profile) {
         string L (string ru, string en) => LocalText(profile, ru, en);

@@ -45,13 +45,14 @@ namespace AdvancedDae.SMathPlugin
             initialMode.Worksheet = PrepareSolve(shared, context, out start1, out stop1, out axis1, out firstOptions);
             initialMode.Options = firstOptions;
             double time = start1;
+            var run = new HybridRunScope { context = context, watch = watch, firstOptions = firstOptions, time = time, args = args };
             // Later modes take their start state from a transition, so their initial-condition
             // slot is zeroed.
             shared[1] = zero;
-            shared[7] = BlockOf(initialMode.Worksheet.Outputs.Where(output => output.Item2 == 0).Select(output => new Entry(WorksheetModel.BaseName(output.Item1))).ToList());
+            shared[7] = BlockOf(initialMode.Worksheet.Outputs.Where(output => output.Item2 == 0).Select(run.UnitDefinition).ToList());
             foreach (HybridMode mode in modes.Values)
             {
-                Check();
+                run.ThrowIfStopped();
                 if (mode == initialMode) continue;
                 shared[0] = mode.Equations;
                 WorksheetOptions modeOptions;
@@ -65,8 +66,8 @@ namespace AdvancedDae.SMathPlugin
             }
             // Set after all modes are prepared; each mode has its own solver options and needs its
             // own hook.
-            foreach (HybridMode mode in modes.Values) mode.Options.Solver.CancellationRequested = () => Cancelled;
-            ReadHybridTransitions(args[6], modes, context, Check);
+            foreach (HybridMode mode in modes.Values) mode.Options.Solver.CancellationRequested = run.CheckAndContinue;
+            ReadHybridTransitions(args[6], modes, context, run.ThrowIfStopped);
             foreach (HybridMode mode in modes.Values) mode.Options.Solver.Events = mode.Outgoing.Select(transition => transition.Event).ToArray();
 
             HybridMode activeMode = initialMode;
@@ -74,7 +75,7 @@ namespace AdvancedDae.SMathPlugin
             TMatrix trajectory = null;
             for (int switches = 0;; ++switches)
             {
-                Check();
+                run.ThrowIfStopped();
                 WorksheetModel activeWorksheet = activeMode.Worksheet;
                 WorksheetOptions activeOptions = activeMode.Options;
                 // The state can jump at a switch, so automatic scales are cleared and recomputed
@@ -96,14 +97,14 @@ namespace AdvancedDae.SMathPlugin
                     segment = new Solution(activeWorksheet.Model, new List<double> { time }, new List<double[]> { initialResult.Values }, new List<double[]> { initialResult.Derivatives }, new List<double[]> { initialResult.Residuals }, new List<EventHit>(), initialResult.Diagnostics, new List<double> { time }, new List<double[]> { initialResult.Values }, new List<double[]> { initialResult.Derivatives }, activeOptions.Solver);
                 }
                 else segment = Solver.Solve(activeWorksheet.Model, time, stop1, initial, activeOptions.Solver);
-                TMatrix encodedSegment = CheckTrajectory(Encode(activeWorksheet, segment, axis1, activeOptions, () => watch.Elapsed.TotalSeconds, Check));
+                TMatrix encodedSegment = CheckTrajectory(Encode(activeWorksheet, segment, axis1, activeOptions, run.ElapsedSeconds, run.ThrowIfStopped));
                 // Segments are joined under the first mode's result-cell limit.
-                trajectory = trajectory is null ? encodedSegment : CheckTrajectory(JoinTrajectories(trajectory, encodedSegment, firstOptions.MaxResultCells, Check, context));
+                trajectory = trajectory is null ? encodedSegment : CheckTrajectory(JoinTrajectories(trajectory, encodedSegment, firstOptions.MaxResultCells, run.ThrowIfStopped, context));
                 // A segment that ends without an event has reached the end time, so the run is
                 // complete.
                 if (!segment.Diagnostics.StoppedOnEvent) return HybridResult(trajectory, switches, activeMode.Name, context);
                 // Simultaneous transitions are rejected rather than picking one.
-                if (segment.Events.Length != 1) throw new DaeSolveException("HYBRID_AMBIGUOUS", segment.Times[segment.Times.Count - 1], LocalText(context, "Одновременно сработали несколько переходов", "Multiple transitions fired at the same time"), 0);
+                if (segment.Events.Length != 1) throw new DaeSolveException("HYBRID_AMBIGUOUS", segment.Times[segment.Times.Length - 1], LocalText(context, "Одновременно сработали несколько переходов", "Multiple transitions fired at the same time"), 0);
                 EventHit hit = segment.Events[0];
                 // Stops runaway switching. The run fails after more than HybridTransitionLimit
                 // switches, or when a switch fires at the same time the current segment began,
@@ -112,7 +113,7 @@ namespace AdvancedDae.SMathPlugin
                 if (switches + 1 > HybridTransitionLimit || switches > 0 && hit.Time == time) throw new DaeSolveException("HYBRID_SWITCH_LIMIT", hit.Time, LocalText(context, "Достигнут предел переходов или повторилось переключение без продвижения по времени", "Transition limit reached or consecutive switches occurred without advancing time"), 0);
                 var transition = activeMode.Outgoing[hit.EventIndex];
                 initial = HybridInitial(activeMode.Worksheet, transition, hit, context);
-                time = hit.Time;
+                run.time = time = hit.Time;
                 activeMode = transition.Target;
             }
         }

@@ -94,7 +94,7 @@ namespace AdvancedDae.SMathPlugin
                 double cached; if (costs.TryGetValue(clipped, out cached)) return cached;
                 Tick();
                 TNumber parameterValue = WorksheetModel.Scalar(clipped, parameterUnit);
-                SMath.Math.Symbolic.MItem unit; var trajectory = scenario.Solve(parameterValue, Tick,
+                SMath.Math.Symbolic.MItem unit; var trajectory = scenario.Solve(parameterValue, series, Tick,
                     observedTimeUnits, observedValueUnits, out unit);
                 var trajectoryTimeUnit = WorksheetModel.UnitOf(trajectory[0, 0].obj);
                 var trajectoryValueUnit = WorksheetModel.UnitOf(trajectory[0, 1].obj);
