@@ -1,0 +1,83 @@
+// Example host: loads the plug-in into the host API stand-in and runs a worksheet file line by line.
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
+using SMath.Manager;
+using SMath.Math;
+using SMath.Math.Numeric;
+
+static class Program
+{
+    const int MaxRows = 20;
+
+    static int Main(string[] args)
+    {
+        string file = null, language = "ENG";
+        for (int i = 0; i < args.Length; i++)
+            switch (args[i])
+            {
+                case "--lang" when i + 1 < args.Length: language = args[++i].ToUpperInvariant(); break;
+                default:
+                    if (args[i].StartsWith("--") || file != null) return Usage();
+                    file = args[i];
+                    break;
+            }
+        if (file == null) return Usage();
+        Console.OutputEncoding = new UTF8Encoding(false);
+        var profile = new SessionProfile { CurrentLanguage = new LanguageInfo { Abbr = language } };
+        var plugin = new AdvancedDae.SMathPlugin.AdvancedDaePlugin();
+        PluginHost.Plugins.Add(plugin);
+        plugin.Initialize();
+        using (Store store = new EvaluationContext(profile).CreateStore())
+            foreach (string line in File.ReadAllLines(file).Select(x => x.Trim()).Where(x => x.Length > 0 && x[0] != '#'))
+            {
+                Console.WriteLine("> " + line);
+                try { Run(line, store); }
+                catch (GeneralException e) { Console.WriteLine("error: " + e.GetErrorText(profile)); }
+                catch (Exception e) { Console.WriteLine("error: " + e.Message); }
+            }
+        plugin.Dispose();
+        return 0;
+    }
+
+    static int Usage()
+    {
+        Console.Error.WriteLine("usage: ExampleHost [--lang RUS|ENG] worksheet.txt");
+        return 2;
+    }
+
+    /// <summary>name:=expr stores the value, f(a,b):=expr a function; anything else is evaluated and printed.</summary>
+    static void Run(string line, Store store)
+    {
+        int split = line.IndexOf(":=", StringComparison.Ordinal);
+        if (split < 0) { Print(Computation.NumericCalculation(Parse(line), store).obj); return; }
+        Entry head = Parse(line.Substring(0, split)), body = Parse(line.Substring(split + 2));
+        if (head.Type == TermType.Function && head.Items.All(x => x.Type == TermType.Operand))
+            store.AddDefinition(head.Text, body, head.Items);
+        else if (head.Type == TermType.Operand)
+            store.AddDefinition(head.Text, Entry.Create(Computation.NumericCalculation(body, store).obj.ToTerms()));
+        else throw new ArgumentException("Only a name or f(a,b,…) may stand left of :=.");
+    }
+
+    static Entry Parse(string text) => Entry.Create(TermsConverter.ToTerms(text));
+
+    static void Print(BaseEntry value)
+    {
+        if (value is TDouble text && text.isText) { Console.WriteLine(TermsConverter.DecodeText(text.Text.Substring(1, text.Text.Length - 2))); return; }
+        if (!(value is TMatrix m)) { Console.WriteLine(Cell(value)); return; }
+        Console.WriteLine(m);
+        for (int i = 0; i < Math.Min(m.GetLength(0), MaxRows); i++)
+            Console.WriteLine("  " + string.Join("  ", Enumerable.Range(0, m.GetLength(1)).Select(j => Cell(m[i, j].obj))));
+        if (m.GetLength(0) > MaxRows) Console.WriteLine("  … " + (m.GetLength(0) - MaxRows) + " more rows");
+    }
+
+    static string Cell(BaseEntry value)
+    {
+        if (value is TMatrix) return value.ToString();
+        if (value is TDouble text && text.isText) return text.Text.Length > 48 ? text.Text.Substring(0, 44) + "…\" (" + text.Text.Length + " chars)" : text.Text;
+        string number = value.ToDouble().ToString("G5", CultureInfo.InvariantCulture);
+        return value.HasUnits ? number + " " + value.Units : number;
+    }
+}
