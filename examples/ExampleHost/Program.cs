@@ -14,22 +14,28 @@ static class Program
 
     static int Main(string[] args)
     {
-        string file = null, language = "ENG";
+        string file = null, language = "ENG"; bool terms = false;
         for (int i = 0; i < args.Length; i++)
             switch (args[i])
             {
                 case "--lang" when i + 1 < args.Length: language = args[++i].ToUpperInvariant(); break;
+                case "--terms": terms = true; break;
                 default:
                     if (args[i].StartsWith("--") || file != null) return Usage();
                     file = args[i];
                     break;
             }
-        if (file == null) return Usage();
+        if (file == null && !terms) return Usage();
         Console.OutputEncoding = new UTF8Encoding(false);
         var profile = new SessionProfile { CurrentLanguage = new LanguageInfo { Abbr = language } };
         var plugin = new AdvancedDae.SMathPlugin.AdvancedDaePlugin();
         PluginHost.Plugins.Add(plugin);
         plugin.Initialize();
+        // --terms: the host's function list, each function with its arguments and description in the chosen language.
+        if (terms)
+            foreach (TermInfo term in plugin.GetTermsHandled(profile))
+                Console.WriteLine(term.Text + "(" + string.Join(", ", term.Arguments.Select(a => a.Text)) + ") — " + term.Description);
+        if (file == null) { plugin.Dispose(); return 0; }
         using (Store store = new EvaluationContext(profile).CreateStore())
             foreach (string line in File.ReadAllLines(file).Select(x => x.Trim()).Where(x => x.Length > 0 && x[0] != '#'))
             {
@@ -44,7 +50,7 @@ static class Program
 
     static int Usage()
     {
-        Console.Error.WriteLine("usage: ExampleHost [--lang RUS|ENG] worksheet.txt");
+        Console.Error.WriteLine("usage: ExampleHost [--lang RUS|ENG] [--terms] [worksheet.txt]  (--terms lists the functions)");
         return 2;
     }
 
