@@ -128,10 +128,6 @@ namespace AdvancedDae.SMathPlugin {
                 // There must be exactly count names, distinct by ordinal comparison, and each must
                 // be a valid parameter name.
                 if (names.Length != count || names.Distinct(StringComparer.Ordinal).Count() != count || names.Any(n => !IsScenarioParameterName(n))) throw new ArgumentException("Укажите отдельное имя переменной в кавычках для каждого параметра.");
-                // The model binds its time variable itself, so a value given for that name would
-                // change nothing.
-                string time = WorksheetModel.Unwrap(SolveTimeEntry(model)).Text;
-                if (names.Contains(time, StringComparer.Ordinal)) throw new ArgumentException("Параметр " + time + " — имя времени модели. Укажите параметр, отличный от имени времени.");
                 this.context = context;
                 // Every listed parameter must appear somewhere in the model expressions. The names
                 // that do not are reported in the order given.

@@ -127,7 +127,7 @@ namespace AdvancedDae.SMathPlugin {
   /// </summary>
   static WorksheetModel PrepareSolve(Entry[] args,Store context,out double t0,out double tEnd,out MItem timeUnit,out WorksheetOptions options){
    bool noScale=args.Length<5;
-   var timeEntry=SolveTimeEntry(args);
+   var timeEntry=args.Length==2?new Entry("t"):args[noScale?1:2];
    var start=WorksheetModel.ReadNumber(args.Length<=3?new Entry("0"):args[noScale?2:3],context,"начало интервала");
    var finish=WorksheetModel.ReadNumber(args[noScale?args.Length-1:4],context,"конец интервала");
    t0=start.ToDouble();tEnd=finish.ToDouble();
@@ -148,11 +148,6 @@ namespace AdvancedDae.SMathPlugin {
    if(args.Length>=7)options.Solver.Events=WorksheetModel.Block(args[6],"события",true).Select((e,i)=>ReadEvent(e,i,model,context)).ToArray();
    return model;
   }
-  /// <summary>
-  /// The name of the independent variable in DAESolve arguments: "t" with 2 arguments, the second
-  /// with 3 or 4, the third with 5 or more.
-  /// </summary>
-  static Entry SolveTimeEntry(Entry[] args){return args.Length==2?new Entry("t"):args[args.Length<5?1:2];}
   /// <summary>
   /// Index reduction is on unless the option table sets IndexReduction explicitly.
   /// </summary>
