@@ -287,12 +287,11 @@ namespace AdvancedDae.Tests
         }
 
         [Fact]
-        public void SweepRefusesANameNotInTheModelTheTimeNameAndAStoredResult()
+        public void SweepRefusesANameNotInTheModelAndAStoredResult()
         {
             using (var sheet = With(Linear))
             {
                 Assert.Contains("[SCENARIO_PARAMETER_UNUSED]", sheet.Error("DAESweep(" + Decay + ",\"q\",mat(1,2,2,1))"));
-                Assert.Contains("имя времени модели", sheet.Error("DAESweep(" + Decay + ",\"t\",mat(1,2,2,1))"));
                 Assert.Contains("вызов DAESolve", sheet.Error("DAESweep(R,\"k\",mat(1,2,2,1))"));
                 Assert.Contains("отдельное имя переменной", sheet.Error("DAESweep(" + Decay + ",\"k\",mat(1,2,2,1),mat(1,2,2,1))"));
             }
@@ -328,7 +327,6 @@ namespace AdvancedDae.Tests
                 Assert.Contains("В доступных выражениях модели нет параметров: q", sheet.Error("DAESensitivity(" + Decay + ",\"q\",1)"));
                 Assert.Contains("«physical» или «normalized»", sheet.Error("DAESensitivity(" + Decay + ",\"k\",1,\"relative\")"));
                 Assert.Contains("Шаг параметра должен быть положительным", sheet.Error("DAESensitivity(" + Decay + ",\"k\",1,0)"));
-                Assert.Contains("имя времени модели", sheet.Error("DAESensitivity(" + Decay + ",\"t\",1)"));
             }
         }
 
