@@ -4,28 +4,29 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using SMath.Controls;
 using SMath.Manager;
 using SMath.Math;
 using SMath.Math.Numeric;
 
 static class Program
 {
-    const int MaxRows = 20;
-
+    [STAThread]
     static int Main(string[] args)
     {
-        string file = null, language = "ENG"; bool terms = false;
+        string file = null, language = "ENG", window = null; bool terms = false;
         for (int i = 0; i < args.Length; i++)
             switch (args[i])
             {
                 case "--lang" when i + 1 < args.Length: language = args[++i].ToUpperInvariant(); break;
                 case "--terms": terms = true; break;
+                case "--window": window = i + 1 < args.Length && !args[i + 1].StartsWith("--") ? args[++i] : ""; break;
                 default:
                     if (args[i].StartsWith("--") || file != null) return Usage();
                     file = args[i];
                     break;
             }
-        if (file == null && !terms) return Usage();
+        if (file == null && !terms && window == null) return Usage();
         Console.OutputEncoding = new UTF8Encoding(false);
         var profile = new SessionProfile { CurrentLanguage = new LanguageInfo { Abbr = language } };
         var plugin = new AdvancedDae.SMathPlugin.AdvancedDaePlugin();
@@ -35,6 +36,16 @@ static class Program
         if (terms)
             foreach (TermInfo term in plugin.GetTermsHandled(profile))
                 Console.WriteLine(term.Text + "(" + string.Join(", ", term.Arguments.Select(a => a.Text)) + ") — " + term.Description);
+        // --window: the host's menu item "Advanced DAE…", with no region selected or with a region holding the given
+        // DAESolve line (or a file's first such line), then the message loop until the window closes.
+        if (window != null)
+        {
+            string seed = File.Exists(window) ? File.ReadLines(window).FirstOrDefault(x => x.Contains("DAESolve(")) : window;
+            if (seed != null && seed.Contains(":=")) seed = seed.Substring(seed.IndexOf(":=", StringComparison.Ordinal) + 2);
+            plugin.GetMenuItem(profile)[0].Action(new MenuButtonArgs { SessionProfile = profile, CurrentRegion = string.IsNullOrWhiteSpace(seed) ? null : new RegionEvaluable { Terms = TermsConverter.ToTerms(seed) } });
+            System.Windows.Forms.Application.Run(System.Windows.Forms.Application.OpenForms[0]);
+            plugin.Dispose(); return 0;
+        }
         if (file == null) { plugin.Dispose(); return 0; }
         using (Store store = new EvaluationContext(profile).CreateStore())
             foreach (string line in File.ReadAllLines(file).Select(x => x.Trim()).Where(x => x.Length > 0 && x[0] != '#'))
@@ -50,7 +61,7 @@ static class Program
 
     static int Usage()
     {
-        Console.Error.WriteLine("usage: ExampleHost [--lang RUS|ENG] [--terms] [worksheet.txt]  (--terms lists the functions)");
+        Console.Error.WriteLine("usage: ExampleHost [--lang RUS|ENG] [--terms] [--window [DAESolve-line|worksheet.txt]] [worksheet.txt]  (--terms lists the functions)");
         return 2;
     }
 
@@ -74,9 +85,8 @@ static class Program
         if (value is TDouble text && text.isText) { Console.WriteLine(TermsConverter.DecodeText(text.Text.Substring(1, text.Text.Length - 2))); return; }
         if (!(value is TMatrix m)) { Console.WriteLine(Cell(value)); return; }
         Console.WriteLine(m);
-        for (int i = 0; i < Math.Min(m.GetLength(0), MaxRows); i++)
+        for (int i = 0; i < m.GetLength(0); i++)
             Console.WriteLine("  " + string.Join("  ", Enumerable.Range(0, m.GetLength(1)).Select(j => Cell(m[i, j].obj))));
-        if (m.GetLength(0) > MaxRows) Console.WriteLine("  … " + (m.GetLength(0) - MaxRows) + " more rows");
     }
 
     static string Cell(BaseEntry value)
