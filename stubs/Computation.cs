@@ -88,8 +88,6 @@ namespace SMath.Math
                     case "*": return Arithmetic.Multiply(a, b);
                     case "/": return Arithmetic.Divide(a, b);
                     case "^": return Arithmetic.Power(a, b);
-                    case "≡": case "=":
-                        return new TDouble(a.UnitCompatibleWith(b) && a.ToDouble() == b.ToDouble() ? 1 : 0);
                 }
             }
             throw new GeneralException("Unknown operator " + e.Text + " with " + e.ArgsCount + " operand(s).");

@@ -18,8 +18,7 @@ namespace SMath.Controls
 
     public sealed class MenuButton
     {
-        public MenuButton(string text, Action<MenuButtonArgs> action) { Text = text; Action = action; }
-        public string Text { get; }
+        public MenuButton(string text, Action<MenuButtonArgs> action) { Action = action; }
         public Action<MenuButtonArgs> Action { get; }
         public string Name { get; set; }
         public MenuButtonLocation Location { get; set; }

@@ -116,7 +116,7 @@ namespace SMath.Math.Numeric
     {
         readonly TNumber[,] cells;
         public TMatrix(TNumber[,] cells) { this.cells = (TNumber[,])cells.Clone(); }
-        public TNumber this[int row, int column] { get => cells[row, column]; set => cells[row, column] = value; }
+        public TNumber this[int row, int column] => cells[row, column];
         public int GetLength(int dimension) => cells.GetLength(dimension);
         public int Length() => cells.Length;
         /// <summary>Cells row by row, then the row and column counts, then mat.</summary>
