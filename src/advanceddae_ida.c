@@ -3,7 +3,7 @@
  * IdaInterop) and SUNDIALS IDA (written against SUNDIALS 6.4, serial N_Vector).
  *
  * Built into libadvanceddae_ida.so beside AdvancedDae.dll by src/AdvancedDae.csproj.
- * All exports are cdecl. ABI 1: ad_open, ad_stop, ad_step, ad_stats, ad_free.
+ * All exports are cdecl. ABI 1: ad_stop, ad_step, ad_free.
  * Extended version 2: ad_open_ex, ad_set_analytic, ad_sample, ad_stats_ex.
  *
  * The managed side supplies consistent y0/yp0 (IDACalcIC is never called). Managed
@@ -164,9 +164,9 @@ AD_EXPORT void ad_free(ad_handle *h)
   free(h);
 }
 
-/* Common open: atol points at n values, or at one value when scalar is nonzero. */
+/* Common open: atol points at n values. */
 static ad_handle *open_common(int n, double t0, const double *y0, const double *yp0,
-                              double rtol, const double *atol, int scalar,
+                              double rtol, const double *atol,
                               double max_step, double initial_step, double min_step,
                               int max_order, int solver, int ub, int lb,
                               ad_res_fn res, ad_jac_fn jac, int nroots,
@@ -194,15 +194,10 @@ static ad_handle *open_common(int n, double t0, const double *y0, const double *
   IDASetErrHandlerFn(h->mem, quiet, NULL);
   if ((f = IDAInit(h->mem, res_cb, t0, h->y, h->yp)) != IDA_SUCCESS) goto fail;
   if ((f = IDASetUserData(h->mem, h)) != IDA_SUCCESS) goto fail;
-  if (scalar) {
-    f = IDASStolerances(h->mem, rtol, atol[0]);
-  } else {
-    f = IDA_MEM_FAIL;
-    if ((h->atol = N_VNew_Serial(n, h->ctx)) == NULL) goto fail;
-    memcpy(NV_DATA_S(h->atol), atol, (size_t)n * sizeof(double));
-    f = IDASVtolerances(h->mem, rtol, h->atol);
-  }
-  if (f != IDA_SUCCESS) goto fail;
+  f = IDA_MEM_FAIL;
+  if ((h->atol = N_VNew_Serial(n, h->ctx)) == NULL) goto fail;
+  memcpy(NV_DATA_S(h->atol), atol, (size_t)n * sizeof(double));
+  if ((f = IDASVtolerances(h->mem, rtol, h->atol)) != IDA_SUCCESS) goto fail;
   /* 0 leaves IDA's default: no maximum step, estimated initial step, no minimum. */
   if (max_step > 0.0 && (f = IDASetMaxStep(h->mem, max_step)) != IDA_SUCCESS) goto fail;
   if (initial_step > 0.0 && (f = IDASetInitStep(h->mem, initial_step)) != IDA_SUCCESS) goto fail;
@@ -239,16 +234,6 @@ fail:
   return NULL;
 }
 
-/* Legacy entry: dense solver, scalar atol, default order and step settings. */
-AD_EXPORT ad_handle *ad_open(int n, double t0, const double *y0, const double *yp0,
-                             double rtol, double atol, double max_step,
-                             ad_res_fn res, ad_jac_fn jac, int nroots,
-                             const int *direction, ad_res_fn root, int *flag)
-{
-  return open_common(n, t0, y0, yp0, rtol, &atol, 1, max_step, 0.0, 0.0, 0,
-                     AD_DENSE, -1, -1, res, jac, nroots, direction, root, flag);
-}
-
 AD_EXPORT ad_handle *ad_open_ex(int n, double t0, const double *y0, const double *yp0,
                                 double rtol, const double *atol, double max_step,
                                 double initial_step, double min_step, int max_order,
@@ -256,7 +241,7 @@ AD_EXPORT ad_handle *ad_open_ex(int n, double t0, const double *y0, const double
                                 ad_res_fn res, ad_jac_fn jac, int nroots,
                                 const int *direction, ad_res_fn root, int *flag)
 {
-  return open_common(n, t0, y0, yp0, rtol, atol, 0, max_step, initial_step, min_step,
+  return open_common(n, t0, y0, yp0, rtol, atol, max_step, initial_step, min_step,
                      max_order, linear_solver, upper_band, lower_band, res, jac,
                      nroots, direction, root, flag);
 }
@@ -358,14 +343,4 @@ AD_EXPORT void ad_stats_ex(ad_handle *h, ad_stats_t *s)
   v = 0; IDAGetNumPrecEvals(h->mem, &v); s->prec_evals = clamp_int(v);
   IDAGetLastOrder(h->mem, &order); s->last_order = order;
   IDAGetLastStep(h->mem, &last); s->last_step = last;
-}
-
-/* Legacy statistics: steps, error-test failures, nonlinear convergence failures. */
-AD_EXPORT void ad_stats(ad_handle *h, int *steps, int *error_tests, int *nonlinear_failures)
-{
-  ad_stats_t s;
-  ad_stats_ex(h, &s);
-  if (steps != NULL) *steps = s.steps;
-  if (error_tests != NULL) *error_tests = s.error_tests;
-  if (nonlinear_failures != NULL) *nonlinear_failures = s.nonlinear_failures;
 }

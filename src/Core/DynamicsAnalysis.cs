@@ -117,8 +117,8 @@ namespace AdvancedDae.Core {
                 double[] correction = rowScales.Any(value => !(value > 0) || !Expr.Finite(value)) ? null : SolveScaled(jacobian, actualResiduals.Select(value => -value).ToArray(), acceptScales, rowScales);
                 if (correction == null) throw new DaeSolveException("BVP_RANK", start, "Сингулярный якобиан краевых условий.");
                 double current = ScaledNorm(actualResiduals, rowScales);
-                // Convergence needs a small scaled residual and a small relative step. An unknown
-                // that is exactly zero with a nonzero correction never passes.
+                // Convergence needs a small scaled residual and a small step, measured against
+                // max(1, |unknown|).
                 if (current <= tolerance && SmallCorrection(y, correction, tolerance)) { CheckJoins(trajectory, model, differential, options, tolerance); return trajectory; }
                 bool accepted = false;
                 DaeSolveException lastFailure = null;
@@ -229,9 +229,9 @@ namespace AdvancedDae.Core {
         }
 
         private static bool SmallCorrection(double[] state, double[] correction, double tolerance) {
-            // This is a per-component relative test. A zero correction always passes; a nonzero
-            // correction on a zero component never does.
-            for (int i = 0; i < state.Length; i++) if (correction[i] != 0 && (state[i] == 0 || Math.Abs(correction[i] / state[i]) > tolerance)) return false;
+            // Each correction is measured against tolerance * max(1, |component|), the scale of the
+            // shooting Jacobian's perturbation, so a zero component passes a rounding-size correction.
+            for (int i = 0; i < state.Length; i++) if (Math.Abs(correction[i]) > tolerance * Math.Max(1, Math.Abs(state[i]))) return false;
             return true;
         }
 

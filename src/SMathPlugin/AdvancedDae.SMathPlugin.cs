@@ -150,11 +150,11 @@ namespace AdvancedDae.SMathPlugin {
             /// Solves with one parameter value and samples the series at each measurement time:
             /// row j holds that time and the series value, in the trajectory's units.
             /// </summary>
-            internal TMatrix Solve(TNumber parameter, string series, Action tick, BaseEntry[] times, BaseEntry[] values, out MItem unit) {
+            internal TMatrix Solve(TNumber parameter, string series, Action tick, BaseEntry[] times, out MItem unit) {
                 var view = new DynamicsView(Evaluate(new[] { parameter }, () => { tick(); return false; }), context);
                 int column = view.Find(series); unit = view.Unit(column);
                 var table = new TNumber[times.Length, 2];
-                for (int j = 0; j < times.Length; j++) { tick(); table[j, 0] = WorksheetModel.Scalar(times[j].ToDouble(), view.Unit(0)); table[j, 1] = WorksheetModel.Scalar(view.At(column, times[j].ToDouble()), unit); }
+                for (int j = 0; j < times.Length; j++) { tick(); WorksheetModel.RequireSame(WorksheetModel.UnitOf(times[j]), view.Unit(0), times[j].ToDouble() == 0 && !times[j].HasUnits, "время измерения"); table[j, 0] = WorksheetModel.Scalar(times[j].ToDouble(), view.Unit(0)); table[j, 1] = WorksheetModel.Scalar(view.At(column, times[j].ToDouble()), unit); }
                 return new TMatrix(table);
             }
         }

@@ -71,11 +71,11 @@ namespace AdvancedDae.SMathPlugin
 
         private sealed partial class bl
         {
-            internal Func<string, string, string> say;
+            public Func<string, string, string> say;
 
-            internal MSym.MItem axis;
+            public MSym.MItem axis;
 
-            internal WorksheetModel worksheet;
+            public WorksheetModel worksheet;
         }
 
         private sealed partial class bl
@@ -141,8 +141,7 @@ namespace AdvancedDae.SMathPlugin
 
             internal double[] BoundaryResiduals(double[] a, double[] b)
             {
-                // Residuals may be negative, so the non-negative check is turned off for each one.
-                return DynamicsVector(DynamicsCall(boundary, context, new[] { ToStateMatrix(a), ToStateMatrix(b) }), "краевые невязки").Select((MNum.TNumber v) => OptionNumber(v, null, "краевая невязка", allowZero: false)).ToArray();
+                return DynamicsVector(DynamicsCall(boundary, context, new[] { ToStateMatrix(a), ToStateMatrix(b) }), "краевые невязки").Select((MNum.TNumber v) => OptionNumber(v, null, "краевая невязка")).ToArray();
             }
 
             internal void ThrowIfCancellationRequested()

@@ -95,7 +95,7 @@ namespace AdvancedDae.SMathPlugin
                 Tick();
                 TNumber parameterValue = WorksheetModel.Scalar(clipped, parameterUnit);
                 SMath.Math.Symbolic.MItem unit; var trajectory = scenario.Solve(parameterValue, series, Tick,
-                    observedTimeUnits, observedValueUnits, out unit);
+                    observedTimeUnits, out unit);
                 var trajectoryTimeUnit = WorksheetModel.UnitOf(trajectory[0, 0].obj);
                 var trajectoryValueUnit = WorksheetModel.UnitOf(trajectory[0, 1].obj);
                 // The trajectory must have at least count rows; only its first count rows are

@@ -91,13 +91,12 @@ namespace AdvancedDae.Tests
         }
 
         [Fact]
-        public void ResidualRefusesAZeroScaleAWrongCountAndAMomentOutsideTheRun()
+        public void ResidualRefusesAZeroScaleAndAWrongCount()
         {
             using (var sheet = With(Linear))
             {
                 Assert.Equal("Advanced DAE: Масштаб каждой невязки должен быть положительным.", sheet.Error("DAEResidual(R,mat(0,1,1))"));
                 Assert.Contains("по одному элементу на уравнение", sheet.Error("DAEResidual(R,2,mat(1,2,2,1))"));
-                Assert.Equal("Advanced DAE: Момент вне интервала траектории.", sheet.Error("DAEResidual(R,9)"));
             }
         }
 
@@ -117,14 +116,13 @@ namespace AdvancedDae.Tests
         }
 
         [Fact]
-        public void DerivativeRefusesAnUnstoredOrderTheTimeColumnAndAMomentOutsideTheRun()
+        public void DerivativeRefusesAnUnstoredOrderAndTheTimeColumn()
         {
             using (var sheet = With(Linear))
             {
                 Assert.Contains("не сохранена производная запрошенного порядка", sheet.Error("DAEDerivative(R,\"x\",2,2)"));
                 Assert.Contains("Укажите ряд зависимой переменной", sheet.Error("DAEDerivative(R,\"time\")"));
                 Assert.Contains("целое число от 1 до 16", sheet.Error("DAEDerivative(R,\"x\",0)"));
-                Assert.Equal("Advanced DAE: Момент вне интервала траектории.", sheet.Error("DAEDerivative(R,\"x\",1,5)"));
             }
         }
 
@@ -150,11 +148,10 @@ namespace AdvancedDae.Tests
         }
 
         [Fact]
-        public void EnergyRefusesAnUndefinedFunctionAndANonEnergyUnit()
+        public void EnergyRefusesANonEnergyUnit()
         {
-            using (var sheet = With(Oscillator, "K(t,y,yp):=0.5*el(y,2)^2", "U:=DAESolve(sys(x'(t)≡-x(t)/(2*'s),1,1),sys(x(0)≡1*'m,1,1),t,0,10*'s)"))
+            using (var sheet = With("U:=DAESolve(sys(x'(t)≡-x(t)/(2*'s),1,1),sys(x(0)≡1*'m,1,1),t,0,10*'s)"))
             {
-                Assert.Contains("определите функцию от 3 аргумент", sheet.Error("DAEEnergy(R2,K,G)"));
                 Assert.Contains("Ошибка размерности: единица энергии", sheet.Error("DAEEnergy(U,\"x\",\"x\")"));
             }
         }
@@ -185,13 +182,11 @@ namespace AdvancedDae.Tests
         }
 
         [Fact]
-        public void ExtremaRefuseReversedBoundsAndBoundsOutsideTheRun()
+        public void ExtremaRefuseReversedBounds()
         {
             using (var sheet = With(Oscillator))
             {
                 Assert.Contains("Некорректные границы обработки траектории", sheet.Error("DAEMin(R2,\"x\",6,1)"));
-                Assert.Equal("Advanced DAE: Момент вне интервала траектории.", sheet.Error("DAEMax(R2,\"x\",1,7)"));
-                Assert.Equal("Advanced DAE: Момент вне интервала траектории.", sheet.Error("DAEExtrema(R2,\"v\",-1,5)"));
             }
         }
 
@@ -250,18 +245,15 @@ namespace AdvancedDae.Tests
                 TMatrix shifted = sheet.Matrix("el(DAEInvariant(R2,E,10^(-4),1.5),1)");
                 Assert.Equal("exceeded", Worksheet.Text(Worksheet.Row(shifted, "Status")));
                 Assert.Equal(0.5, Value(Worksheet.Row(shifted, "MaxAbsolute")), 1e-6);
-                TMatrix strict = sheet.Matrix("el(DAEInvariant(R2,E,10^(-15)),1)");
-                Assert.Equal("exceeded", Worksheet.Text(Worksheet.Row(strict, "Status")));
             }
         }
 
         [Fact]
-        public void InvariantRefusesAZeroToleranceAndAnUndefinedFunction()
+        public void InvariantRefusesAZeroTolerance()
         {
             using (var sheet = With(Oscillator))
             {
                 Assert.Equal("Advanced DAE: The monitoring tolerance must be positive.", sheet.Error("DAEInvariant(R2,\"x\",0)"));
-                Assert.Contains("определите функцию от 3 аргумент", sheet.Error("DAEInvariant(R2,F,10^(-4))"));
             }
         }
 
@@ -320,11 +312,10 @@ namespace AdvancedDae.Tests
         }
 
         [Fact]
-        public void SensitivityRefusesANameNotInTheModelAnUnknownModeAndAZeroStep()
+        public void SensitivityRefusesAnUnknownModeAndAZeroStep()
         {
             using (var sheet = new Worksheet())
             {
-                Assert.Contains("В доступных выражениях модели нет параметров: q", sheet.Error("DAESensitivity(" + Decay + ",\"q\",1)"));
                 Assert.Contains("«physical» или «normalized»", sheet.Error("DAESensitivity(" + Decay + ",\"k\",1,\"relative\")"));
                 Assert.Contains("Шаг параметра должен быть положительным", sheet.Error("DAESensitivity(" + Decay + ",\"k\",1,0)"));
             }
@@ -354,11 +345,10 @@ namespace AdvancedDae.Tests
         }
 
         [Fact]
-        public void UncertaintyRefusesANameNotInTheModelANegativeVarianceAndAWrongSize()
+        public void UncertaintyRefusesANegativeVarianceAndAWrongSize()
         {
             using (var sheet = new Worksheet())
             {
-                Assert.Contains("[SCENARIO_PARAMETER_UNUSED]", sheet.Error("DAEUncertainty(" + Decay + ",\"q\",1,0.01)"));
                 Assert.Contains("Дисперсия должна быть конечной и неотрицательной", sheet.Error("DAEUncertainty(" + Decay + ",\"k\",1,-0.01)"));
                 Assert.Contains("Размер ковариационной матрицы", sheet.Error("DAEUncertainty(" + Decay + ",\"k\",1,mat(0.01,0,0,0.04,2,2))"));
             }

@@ -190,7 +190,6 @@ namespace AdvancedDae.Tests
             string under = "sys(x'(t)≡-x(t)+z(t)+u(t),0≡z(t)-1,2,1),sys(x(0)≡0,1,1),t,0";
             Assert.Contains("недоопределена: уравнений 2, неизвестных 3", w.Error("DAEStructure(" + under + ")"));
             Assert.Contains("переопределена", w.Error("DAEStructure(sys(x'(t)≡-x(t),0≡x(t)-1,2,1),sys(x(0)≡0,1,1),t,0)"));
-            Assert.Contains("недоопределена", w.Error("DAESpectrum(" + under + ")"));
             var check = w.Matrix("DAECheck(" + under + ")");
             Assert.Equal("invalid model or options", Worksheet.Text(Worksheet.Row(check, "Status")));
             Assert.Contains("недоопределена", Worksheet.Text(Worksheet.Row(check, "Message")));

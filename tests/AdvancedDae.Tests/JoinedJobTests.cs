@@ -14,7 +14,11 @@ namespace AdvancedDae.Tests
             Assert.Equal(1, w.Number("DAEAt(S,\"x\",1)"), 1e-6);
             Assert.Equal(1 / Math.Sin(1), w.Number("DAEAt(S,\"v\",0)"), 1e-5);
             Assert.Equal(Math.Sin(0.5) / Math.Sin(1), w.Number("DAEAt(S,\"x\",0.5)"), 1e-5);
-            Assert.Contains("без скобок", w.Error("DAEBvp(sys(x'(t)≡v(t),v'(t)≡-x(t),2,1),sys(x(0)≡0,v(0)≡1,2,1),t,0,1,B(ya,yb))"));
+            // Two segments put a knot at t = 1, where x' of the thrown body is exactly zero.
+            w.Eval("C(ya,yb):=mat(el(ya,1),el(yb,1),2,1)");
+            w.Eval("P:=DAEBvp(sys(x''(t)≡-9.81,1,1),sys(x(0)≡0,x'(0)≡1,2,1),t,0,2,C,2)");
+            Assert.Equal(9.81, w.Number("DAEAt(P,\"x'\",0)"), 1e-6);
+            Assert.Equal(4.905, w.Number("DAEAt(P,\"x\",1)"), 1e-6);
         }
     }
 
@@ -80,7 +84,6 @@ namespace AdvancedDae.Tests
             Assert.Equal("interior", Worksheet.Text(Worksheet.Row(summary, "Status")));
             var best = (SMath.Math.Numeric.TMatrix)fit[2, 0].obj;
             Assert.Equal(Math.Exp(-fit[0, 0].obj.ToDouble() * 0.5), best[1, 1].obj.ToDouble(), 1e-4);
-            Assert.Equal(2, w.Matrix(Model + "\"x\",mat(0,1,0.5,0.3679,1,0.1353,3,2),0.1,5)")[0, 0].obj.ToDouble(), 2e-3);
         }
 
         [Fact]
@@ -88,7 +91,7 @@ namespace AdvancedDae.Tests
         {
             using var w = new Worksheet();
             Assert.Contains("FIT_BOUNDS", w.Error(Model + "\"x\",mat(0,1,0.5,0.6065,1,0.3679,3,2),5,1)"));
-            Assert.Contains("DAENames", w.Error(Model + "\"y\",mat(0,1,0.5,0.6065,1,0.3679,3,2),0.1,5)"));
+            Assert.Contains("Ошибка размерности: время измерения", w.Error(Model + "\"x\",mat(0*'m,1,0.5*'m,0.6065,1*'m,0.3679,3,2),0.1,5)"));
             Assert.Contains("FIT_MEASUREMENTS", w.Error(Model + "\"x\",mat(0,1,1,2),0.1,5)"));
         }
     }

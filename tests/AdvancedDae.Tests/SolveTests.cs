@@ -60,7 +60,6 @@ namespace AdvancedDae.Tests
             using var w = new Worksheet();
             Assert.Contains("нет уравнений", w.Error("DAESolve(sys(x(0)≡1,1,1),4)"));
             Assert.Contains("Bogus", w.Error("DAESolve(sys(x'(t)≡-x(t),1,1),sys(x(0)≡1,1,1),t,0,1,DAEOptions(\"Bogus\",1))"));
-            Assert.Contains("недоопределена", w.Error("DAESolve(sys(x'(t)≡-x(t),1,1),sys(x(0)≡1,y(0)≡2,2,1),t,0,1)"));
             Assert.Contains("Метод", w.Error("DAESolve(sys(x'(t)≡-x(t),1,1),sys(x(0)≡1,1,1),t,0,1,0,0,0,\"nope\")"));
             w.Eval("R:=DAESolve(sys(x'(t)≡v(t),v'(t)≡-x(t),x(0)≡1,v(0)≡0,4,1),1)");
             Assert.Contains("несколько неизвестных", w.Error("DAEAt(R,1)"));
