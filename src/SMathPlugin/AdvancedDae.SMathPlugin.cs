@@ -249,8 +249,9 @@ namespace AdvancedDae.SMathPlugin {
                 return false;
             }
             private void Restore(int row) {
-                // Bad Base64 (FormatException) and a truncated stream (EndOfStreamException, an
-                // IOException) are rethrown as a corrupt dense-output model.
+                // Bad Base64 (FormatException), a truncated stream (EndOfStreamException, an
+                // IOException) and a refused size or count (InvalidDataException) are rethrown as
+                // a corrupt dense-output model.
                 try {
                     string text = ReadText(segments[row, 2]);
                     // 2796204 is the Base64 length of 2097152 bytes (ceil(2097152 / 3) * 4), so
@@ -280,7 +281,7 @@ namespace AdvancedDae.SMathPlugin {
                         // segment.
                         model = Model.Build(restoredEquations, restoredStates, ascending); options = restoredOptions; states = model.Names; differential = model.Differential; loadedSegment = row; lastTime = double.NaN;
                     }
-                } catch (Exception exception) when (exception is IOException || exception is ArgumentException || exception is FormatException) { throw new ArgumentException("Повреждена модель плотного вывода DAESolve.", exception); }
+                } catch (Exception exception) when (exception is IOException || exception is InvalidDataException || exception is ArgumentException || exception is FormatException) { throw new ArgumentException("Повреждена модель плотного вывода DAESolve.", exception); }
             }
         }
 

@@ -172,7 +172,7 @@ namespace AdvancedDae.SMathPlugin
                 // Widens the result-cell cap by this path's own cell count for the Encode call
                 // only; the finally block restores the previous cap even when encoding throws or
                 // is cancelled.
-                boundaryScope.config.MaxResultCells += path.Times.Length * columns;
+                boundaryScope.config.MaxResultCells = (int)Math.Min(int.MaxValue, maxResultCells + CellCount(path));
                 try
                 {
                     return Encode(boundaryScope.model, path, boundaryScope.axis, boundaryScope.config, () => boundaryScope.check.Elapsed.TotalSeconds, boundaryScope.ThrowIfCancellationRequested);

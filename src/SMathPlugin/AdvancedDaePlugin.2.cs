@@ -169,7 +169,7 @@ public sealed partial class AdvancedDaePlugin : IPluginLowLevelEvaluationFast, I
                 // trailing bytes in the decoded value do not change the identity.
                 return Digest(bytes, (int)stream.Position);
             }
-        } catch (Exception error) when (error is FormatException || error is ArgumentException || error is IOException) {
+        } catch (Exception error) when (error is FormatException || error is ArgumentException || error is IOException || error is InvalidDataException) {
             throw InvalidCheckpoint(context);
         }
     }

@@ -322,7 +322,7 @@ namespace AdvancedDae.SMathPlugin
             string spelling = e.Text.Replace('′', '\'').Replace("″", "''").Replace("‴", "'''");
             name = spelling.TrimEnd('\'');
             order = spelling.Length - name.Length;
-            if (name.Length == 0 || (order == 0 && (UnaryOps.Contains(name) || name.StartsWith("DAE", StringComparison.Ordinal)))) return false;
+            if (name.Length == 0 || (order == 0 && (UnaryOps.Contains(name) || name == "log" || name.StartsWith("DAE", StringComparison.Ordinal)))) return false;
             return true;
         }
         bool IsClock(Entry e) { return Bare(e) && e.Text == clock; }
