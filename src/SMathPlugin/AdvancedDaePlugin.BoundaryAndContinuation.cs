@@ -16,7 +16,7 @@ using SMath.Math.Symbolic;
 namespace AdvancedDae.SMathPlugin {
 public sealed partial class AdvancedDaePlugin : IPluginLowLevelEvaluationFast, IPluginHandleEvaluation, IPluginMenuExtender {
     static TNumber SolveBoundary(Entry[] args, Store context) {
-        var check = Stopwatch.StartNew();
+        var watch = Stopwatch.StartNew();
         var start = WorksheetModel.ReadNumber(args[3], context, "начальная граница");
         var end = WorksheetModel.ReadNumber(args[4], context, "конечная граница");
         var axis = WorksheetModel.UnitOf(end);
@@ -35,7 +35,7 @@ public sealed partial class AdvancedDaePlugin : IPluginLowLevelEvaluationFast, I
         // product in long so it cannot overflow int.
         if (intervals * (1L + config.Solver.OutputIntervals) * (model.Outputs.Count + model.EquationUnits.Length + 1) > config.MaxResultCells)
             throw new ArgumentException("Уменьшите OutputIntervals для краевой задачи.");
-        var bounds = new BoundaryScope { check = check, config = config, context = context, model = model, boundary = DynamicsFunction(args[5], 2, context), axis = axis };
+        var bounds = new BoundaryScope { watch = watch, config = config, context = context, model = model, boundary = DynamicsFunction(args[5], 2, context), axis = axis };
         config.Solver.CancellationRequested = bounds.IsStopped;
         try {
             var results = new ResultScope { columns = model.Outputs.Count + model.EquationUnits.Length + 1, boundaryScope = bounds };
@@ -176,7 +176,7 @@ public sealed partial class AdvancedDaePlugin : IPluginLowLevelEvaluationFast, I
     static string CheckpointChecksum(string version, string modelHash, TMatrix names, TMatrix state, TMatrix units, Store context) {
         // Each part must be one row with 2 to 257 matching columns, and the first label must be
         // "time".
-        if (modelHash == null || modelHash.Length != HybridTransitionLimit || names == null || state == null || units == null || names.GetLength(0) != 1 || state.GetLength(0) != 1 || units.GetLength(0) != 1 || names.GetLength(1) < 2 || names.GetLength(1) > 257 || names.GetLength(1) != state.GetLength(1) || names.GetLength(1) != units.GetLength(1) || ReadText(names[0, 0]) != "time") throw InvalidCheckpoint(context);
+        if (modelHash == null || modelHash.Length != 64 || names == null || state == null || units == null || names.GetLength(0) != 1 || state.GetLength(0) != 1 || units.GetLength(0) != 1 || names.GetLength(1) < 2 || names.GetLength(1) > 257 || names.GetLength(1) != state.GetLength(1) || names.GetLength(1) != units.GetLength(1) || ReadText(names[0, 0]) != "time") throw InvalidCheckpoint(context);
         var labels = new HashSet<string>(StringComparer.Ordinal);
         using (var stream = new MemoryStream())
         using (var writer = new BinaryWriter(stream)) {
@@ -287,7 +287,7 @@ public sealed partial class AdvancedDaePlugin : IPluginLowLevelEvaluationFast, I
     }
     static Entry BlockOf(List<Entry> entries) {
         // An empty block becomes the literal 0. Otherwise the result is sys(entries…, count, 1).
-        return entries.Count == 0 ? new Entry("0") : new Entry("sys", TermType.Function, entries.Concat(new[] { ToEntry(new TNumber((double)entries.Count)), new Entry("1") }).ToArray());
+        return entries.Count == 0 ? new Entry("0") : new Entry("sys", TermType.Function, entries.Concat(new[] { ToEntry(new TNumber(entries.Count)), new Entry("1") }).ToArray());
     }
     static TNumber JoinRows(TMatrix first, TMatrix last, int[] lastOrder, int skip, Action check = null) {
         int rows = first.GetLength(0), nextRows = last.GetLength(0), columns = first.GetLength(1);

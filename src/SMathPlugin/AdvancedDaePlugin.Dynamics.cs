@@ -217,7 +217,7 @@ namespace AdvancedDae.SMathPlugin
             var residual = DynamicsColumn(point.OriginalResidual.Select((x, i) => WorksheetModel.Scalar(x, model.EquationUnits[i])));
             // The result column holds the fixed input, the states, the residuals with their units,
             // the normalized residual, the iteration count and the stability text.
-            return DynamicsColumn(new[] { WorksheetModel.Scalar(model.Start, model.AxisUnit), StationaryStates(model, point.State), residual, new TNumber(point.NormalizedResidual), new TNumber((double)point.Iterations), Text(point.Stability) });
+            return DynamicsColumn(new[] { WorksheetModel.Scalar(model.Start, model.AxisUnit), StationaryStates(model, point.State), residual, new TNumber(point.NormalizedResidual), new TNumber(point.Iterations), Text(point.Stability) });
         }
 
         private static WorksheetModel PrepareStationary(Entry[] args, Store context, out double tolerance)
@@ -302,7 +302,7 @@ namespace AdvancedDae.SMathPlugin
                         storedBudgetExhausted = true;
                         SetSweepError(results, row, parameters, "[RESULT_LIMIT] Превышен суммарный бюджет результатов DAESweep."); continue;
                     }
-                    results[row, parameters] = Text("ok"); results[row, parameters + 1] = (TNumber)(BaseEntry)trajectory;
+                    results[row, parameters] = Text("ok"); results[row, parameters + 1] = trajectory;
                 }
                 catch (InterruptCalculationException) { throw; }
                 catch (OperationCanceledException) { throw; }

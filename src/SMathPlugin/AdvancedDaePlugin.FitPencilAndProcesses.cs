@@ -9,7 +9,6 @@ using SMath.Manager;
 using SMath.Math;
 using SMath.Math.Numeric;
 using SMath.Math.Symbolic;
-using BaseNumber = SMath.Math.Numeric.BaseEntry;
 
 namespace AdvancedDae.SMathPlugin
 {
@@ -36,8 +35,8 @@ namespace AdvancedDae.SMathPlugin
             string timeLabel = LocalText(context, "время измерения", "measurement time");
             string valueLabel = LocalText(context, "измеренное значение", "measured value");
             string boundsLabel = LocalText(context, "границы подбора", "fit bounds");
-            BaseNumber minimumEntry = ReadFitNumber(args[4], boundsLabel, context);
-            BaseNumber maximumEntry = ReadFitNumber(args[5], boundsLabel, context);
+            BaseEntry minimumEntry = ReadFitNumber(args[4], boundsLabel, context);
+            BaseEntry maximumEntry = ReadFitNumber(args[5], boundsLabel, context);
             double minimum = minimumEntry.ToDouble(), maximum = maximumEntry.ToDouble();
             double width = maximum - minimum;
             // The width must be positive and finite (the negated comparison also rejects NaN), and
@@ -66,8 +65,8 @@ namespace AdvancedDae.SMathPlugin
                 throw InvalidMeasurements(context);
             int count = observations.GetLength(0);
             var times = new double[count]; var observed = new double[count];
-            var observedTimeUnits = new BaseNumber[count];
-            var observedValueUnits = new BaseNumber[count];
+            var observedTimeUnits = new BaseEntry[count];
+            var observedValueUnits = new BaseEntry[count];
             double amplitude = 0.0;
             // Pure literal matrices ignore the workbook display precision.
             bool exactMeasurementMatrix = IsFitMatrixLiteral(measurements) && measurements.ArgsCount == count * 2 + 2;
@@ -226,9 +225,9 @@ namespace AdvancedDae.SMathPlugin
             return entry.Type == TermType.Function && entry.Text == "mat";
         }
 
-        static BaseNumber ReadFitCell(TMatrix matrix, Entry literal, int row, int column,
+        static BaseEntry ReadFitCell(TMatrix matrix, Entry literal, int row, int column,
             string label, Store context) {
-            BaseNumber value = matrix[row, column].obj;
+            BaseEntry value = matrix[row, column].obj;
             // Only a cell that evaluated to a unit-free zero is reread from the literal, at item
             // 2·row + column. All other cells keep their evaluated value.
             if (literal != null && IsUnspecifiedZero(value))
@@ -236,12 +235,12 @@ namespace AdvancedDae.SMathPlugin
             return value;
         }
 
-        static BaseNumber ReadFitNumber(Entry entry, string label, Store context) {
+        static BaseEntry ReadFitNumber(Entry entry, string label, Store context) {
             try { return WorksheetModel.ReadNumber(entry, context, label); }
             catch (ArgumentException cause) { throw InvalidFitNumber(label, context, cause); }
         }
 
-        static double FitNumber(BaseNumber entry, string label, Store context) {
+        static double FitNumber(BaseEntry entry, string label, Store context) {
             try { return Real(entry, label); }
             catch (ArgumentException cause) { throw InvalidFitNumber(label, context, cause); }
         }
@@ -255,7 +254,7 @@ namespace AdvancedDae.SMathPlugin
         /// Only a fraction or a non-text double can qualify, and only when it is zero and carries
         /// no units. Text never counts as an unspecified zero.
         /// </summary>
-        static bool IsUnspecifiedZero(BaseNumber value) {
+        static bool IsUnspecifiedZero(BaseEntry value) {
             if (!(value is TFraction)) {
                 var scalar = value as TDouble;
                 if (scalar == null || scalar.isText) return false;
@@ -263,7 +262,7 @@ namespace AdvancedDae.SMathPlugin
             return !value.HasUnits && value.IzZero;
         }
 
-        static void RequireFitUnit(BaseNumber actual, MItem expected, string label, Store context) {
+        static void RequireFitUnit(BaseEntry actual, MItem expected, string label, Store context) {
             try {
                 WorksheetModel.RequireSame(WorksheetModel.UnitOf(actual), expected,
                     IsUnspecifiedZero(actual), label, "Ошибка размерности: ");
@@ -453,8 +452,8 @@ namespace AdvancedDae.SMathPlugin
         {
             string rhs = DynamicsFunction(args[0], 3, context);
             string history = DynamicsFunction(args[1], 1, context);
-            BaseNumber startEntry = WorksheetModel.ReadNumber(args[3], context, "начало DDE");
-            BaseNumber endEntry = WorksheetModel.ReadNumber(args[4], context, "конец DDE");
+            BaseEntry startEntry = WorksheetModel.ReadNumber(args[3], context, "начало DDE");
+            BaseEntry endEntry = WorksheetModel.ReadNumber(args[4], context, "конец DDE");
             // The axis unit comes from the end, or from the start when the end has none.
             MItem axis = WorksheetModel.UnitOf(endEntry) ?? WorksheetModel.UnitOf(startEntry);
             WorksheetModel.RequireSame(WorksheetModel.UnitOf(startEntry), axis,

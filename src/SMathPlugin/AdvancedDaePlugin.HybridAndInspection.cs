@@ -463,7 +463,7 @@ namespace AdvancedDae.SMathPlugin
             Stopwatch watch = Stopwatch.StartNew();
             // The stopwatch starts after model building and option parsing, so MaxSeconds bounds
             // only the solver work that follows.
-            config.Solver.CancellationRequested = () => ((ActionContext)context).Cancel || context.ActionAborted || watch.Elapsed.TotalSeconds > seconds;
+            config.Solver.CancellationRequested = () => context.Cancel || context.ActionAborted || watch.Elapsed.TotalSeconds > seconds;
             return model;
         }
     }

@@ -260,7 +260,7 @@ namespace AdvancedDae.SMathPlugin {
                     if (text == null || text.Length > 2796204) throw new InvalidDataException();
                     using (MemoryStream stream = new MemoryStream(Convert.FromBase64String(text), false))
                     using (BinaryReader reader = new BinaryReader(stream)) {
-                        if (stream.Length > 2097152) throw new InvalidDataException();
+                        if (stream.Length > SavedModelBytes) throw new InvalidDataException();
                         // Payload order is: ascending flag, state count (1..128), state names,
                         // equation count (1..128), equations, three tolerances, then five scale
                         // arrays.
@@ -288,7 +288,7 @@ namespace AdvancedDae.SMathPlugin {
         private sealed class WorksheetOptions {
             internal readonly SolverOptions Solver = new SolverOptions();
             internal double MaxSeconds = 30;
-            internal int MaxResultCells = 180000;
+            internal int MaxResultCells = DefaultResultLimit;
             internal bool LowerIndex = true, AutoScale = true, DenseOutput = true;
             internal bool AutomaticStateScales, AutomaticResidualScales;
         }

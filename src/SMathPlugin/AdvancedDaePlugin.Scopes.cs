@@ -32,7 +32,7 @@ namespace AdvancedDae.SMathPlugin
             {
                 // Cancellation is checked first, so a user stop is reported as
                 // OperationCanceledException even when the time limit has also passed.
-                if (((ActionContext)context).Cancel || context.ActionAborted)
+                if (context.Cancel || context.ActionAborted)
                 {
                     throw new OperationCanceledException();
                 }
@@ -69,7 +69,7 @@ namespace AdvancedDae.SMathPlugin
             public MSym.MItem axis;
         }
 
-        private sealed partial class bl
+        private sealed partial class VerificationScope
         {
             public Func<string, string, string> say;
 
@@ -78,7 +78,7 @@ namespace AdvancedDae.SMathPlugin
             public WorksheetModel worksheet;
         }
 
-        private sealed partial class bl
+        private sealed partial class VerificationScope
         {
             internal MNum.TNumber ToAxisNumber(double t)
             {
@@ -87,14 +87,14 @@ namespace AdvancedDae.SMathPlugin
 
             internal double AbsoluteDifference(double first, double second)
             {
-                double num = Math.Abs(first - second);
+                double difference = Math.Abs(first - second);
                 // Two finite values can still give an infinite difference, for example 1e308 minus
                 // -1e308.
-                if (!Expr.Finite(num))
+                if (!Expr.Finite(difference))
                 {
                     throw new ArgumentException(say("Разность вышла за числовой диапазон.", "A difference is outside the representable range."));
                 }
-                return num;
+                return difference;
             }
 
             internal Func<double, double[], double[], double> CompileVariable(Tuple<string, int, MSym.MItem> v)
@@ -107,7 +107,7 @@ namespace AdvancedDae.SMathPlugin
         {
             public bool timeExpired;
 
-            public Stopwatch check;
+            public Stopwatch watch;
 
             public WorksheetOptions config;
 
@@ -123,20 +123,20 @@ namespace AdvancedDae.SMathPlugin
             {
                 // Recorded on every call so the caller can tell a time-limit stop from a user
                 // cancellation.
-                timeExpired = check.Elapsed.TotalSeconds > config.MaxSeconds;
-                return timeExpired || ((ActionContext)context).Cancel || context.ActionAborted;
+                timeExpired = watch.Elapsed.TotalSeconds > config.MaxSeconds;
+                return timeExpired || context.Cancel || context.ActionAborted;
             }
 
             internal MNum.TNumber ToStateMatrix(double[] values)
             {
-                MNum.TNumber[,] array = new MNum.TNumber[values.Length, 1];
+                MNum.TNumber[,] cells = new MNum.TNumber[values.Length, 1];
                 for (int i = 0; i < values.Length; i++)
                 {
                     // Values are paired by index with StateUnits, so values must not be longer
                     // than StateUnits.
-                    array[i, 0] = WorksheetModel.Scalar(values[i], model.StateUnits[i]);
+                    cells[i, 0] = WorksheetModel.Scalar(values[i], model.StateUnits[i]);
                 }
-                return Matrix(array);
+                return Matrix(cells);
             }
 
             internal double[] BoundaryResiduals(double[] a, double[] b)
@@ -163,7 +163,7 @@ namespace AdvancedDae.SMathPlugin
             {
                 // Multiplies as long so large results cannot wrap around int; 100000 times × 30000
                 // columns is 3,000,000,000, past int's range.
-                return (long)path.Times.Length * (long)columns;
+                return (long)path.Times.Length * columns;
             }
 
             internal MNum.TNumber EncodePath(Solution path)
@@ -175,7 +175,7 @@ namespace AdvancedDae.SMathPlugin
                 boundaryScope.config.MaxResultCells = (int)Math.Min(int.MaxValue, maxResultCells + CellCount(path));
                 try
                 {
-                    return Encode(boundaryScope.model, path, boundaryScope.axis, boundaryScope.config, () => boundaryScope.check.Elapsed.TotalSeconds, boundaryScope.ThrowIfCancellationRequested);
+                    return Encode(boundaryScope.model, path, boundaryScope.axis, boundaryScope.config, () => boundaryScope.watch.Elapsed.TotalSeconds, boundaryScope.ThrowIfCancellationRequested);
                 }
                 finally
                 {

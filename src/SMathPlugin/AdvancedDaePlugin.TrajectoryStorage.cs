@@ -166,8 +166,8 @@ namespace AdvancedDae.SMathPlugin
             // The rows of first are placed before the rows of next. If one side has no models, the
             // other is returned as it is.
             TMatrix previous = SavedModels(first), current = SavedModels(next);
-            if (previous == null) return (TNumber)(BaseEntry)current;
-            if (current == null) return (TNumber)(BaseEntry)previous;
+            if (previous == null) return current;
+            if (current == null) return previous;
             int rows = previous.GetLength(0), nextRows = current.GetLength(0);
             long bytes = 0;
             foreach (TMatrix models in new TMatrix[] { previous, current })
@@ -197,7 +197,7 @@ namespace AdvancedDae.SMathPlugin
                 WriteScale(writer, options.StateScales); WriteScale(writer, options.ResidualScales); WriteScale(writer, options.ConstraintScales);
                 // The 2 MiB limit is checked again after the scales, since WriteExpression checks
                 // only before each node.
-                if (stream.Length > 2097152L) throw new ArgumentException("Модель слишком велика для сохранения плотного вывода DAESolve.");
+                if (stream.Length > SavedModelBytes) throw new ArgumentException("Модель слишком велика для сохранения плотного вывода DAESolve.");
                 return Matrix(new TNumber[,] { { new TNumber(start), new TNumber(end), Text(Convert.ToBase64String(stream.ToArray())) } });
             }
         }
@@ -214,7 +214,7 @@ namespace AdvancedDae.SMathPlugin
         private static void WriteExpression(BinaryWriter writer, Expr e, Action check)
         {
             // The size check and the cancellation callback run once per expression node.
-            if (writer.BaseStream.Length > 2097152L) throw new ArgumentException("Модель слишком велика для сохранения плотного вывода DAESolve.");
+            if (writer.BaseStream.Length > SavedModelBytes) throw new ArgumentException("Модель слишком велика для сохранения плотного вывода DAESolve.");
             if (check != null) check();
             // A Time node is just the kind byte with no payload, which matches ReadExpression.
             writer.Write((byte)e.Type);

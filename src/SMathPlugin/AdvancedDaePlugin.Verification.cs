@@ -226,7 +226,7 @@ namespace AdvancedDae.SMathPlugin
             if (verificationCells > configuration.MaxResultCells)
                 throw new ArgumentException(say("Отчёт DAEVerify превышает MaxResultCells.", "The DAEVerify report exceeds MaxResultCells."));
             checkCancellation();
-            var evaluators = worksheet.Outputs.Select(new bl { say = say, axis = axis, worksheet = worksheet }.CompileVariable).ToArray();
+            var evaluators = worksheet.Outputs.Select(new VerificationScope { say = say, axis = axis, worksheet = worksheet }.CompileVariable).ToArray();
             double[] worst = new double[evaluators.Length];
             double[] worstBaseline = new double[evaluators.Length], worstTighter = new double[evaluators.Length], worstTime = new double[evaluators.Length];
             int sharedPoints = 0, originalIndex = 0, tighterIndex = 0;
@@ -376,7 +376,7 @@ namespace AdvancedDae.SMathPlugin
         }
 
         private static string LocalText(SMath.Math.Store context, string ru, string en) =>
-            LocalText(((ActionContext)context)?.SessionProfile, ru, en);
+            LocalText(context?.SessionProfile, ru, en);
 
         /// <summary>
         /// Only the language abbreviation RUS, in any case, selects Russian. A null profile or

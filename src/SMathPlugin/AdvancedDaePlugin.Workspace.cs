@@ -161,7 +161,7 @@ namespace AdvancedDae.SMathPlugin {
 						try { initial = Solver.Initialize(model.Model, t0, model.Initial, settings.Solver, token); }
 						catch(OperationCanceledException) when(timeExpired) { throw new DaeSolveException("TIME_LIMIT", t0, "Проверка прекращена по достижении MaximumTime", 0); }
 						var structure = (TMatrix)DescribeStructure(model).obj;
-						return Matrix(new TNumber[,] { { Text("StructuralRank"), structure[2, 0] }, { Text("Status"), Text("consistent") }, { Text("Equations"), new TNumber((double)model.Model.OriginalEquationCount) }, { Text("ExpandedState"), new TNumber((double)model.Model.Size) }, { Text("EstimatedIndex"), new TNumber((double)model.Model.EstimatedIndex) }, { Text("InitialRank"), new TNumber((double)initial.Diagnostics.InitialJacobianRank) }, { Text("FreeInitialComponents"), new TNumber((double)initial.Diagnostics.InitialFreeVariables) }, { Text("MaxNormalizedResidual"), new TNumber(initial.Diagnostics.MaxNormalizedResidual) } });
+						return Matrix(new TNumber[,] { { Text("StructuralRank"), structure[2, 0] }, { Text("Status"), Text("consistent") }, { Text("Equations"), new TNumber(model.Model.OriginalEquationCount) }, { Text("ExpandedState"), new TNumber(model.Model.Size) }, { Text("EstimatedIndex"), new TNumber(model.Model.EstimatedIndex) }, { Text("InitialRank"), new TNumber(initial.Diagnostics.InitialJacobianRank) }, { Text("FreeInitialComponents"), new TNumber(initial.Diagnostics.InitialFreeVariables) }, { Text("MaxNormalizedResidual"), new TNumber(initial.Diagnostics.MaxNormalizedResidual) } });
 					} finally { solving = false; }
 				}
 			}
