@@ -22,12 +22,12 @@ public sealed partial class AdvancedDaePlugin : IPluginLowLevelEvaluationFast, I
         var axis = WorksheetModel.UnitOf(end);
         // A unitless zero start is accepted against an end value that has units.
         WorksheetModel.RequireSame(WorksheetModel.UnitOf(start), axis, start.IzZero && !start.HasUnits, "начальная граница", "Ошибка размерности: ");
-        var extra = args.Length >= 9 ? args[8] : null;
-        var options = OptionMap(extra, context);
+        var optionTable = args.Length >= 9 ? args[8] : null;
+        var options = OptionMap(optionTable, context);
         // Slots 5 and 6 are filled with 0. Slot 7 is taken from args[7] when it is given.
-        var zeroes = new[] { args[0], args[1], args[2], args[3], args[4], new Entry("0"), new Entry("0"), args.Length >= 8 ? args[7] : new Entry("0") };
-        var model = new WorksheetModel(context, zeroes, args[2], start.ToDouble(), axis, ReadIndexReduction(options));
-        var config = ParseOptions(extra, options, context, model, null, end.ToDouble() - start.ToDouble());
+        var solveArgs = new[] { args[0], args[1], args[2], args[3], args[4], new Entry("0"), new Entry("0"), args.Length >= 8 ? args[7] : new Entry("0") };
+        var model = new WorksheetModel(context, solveArgs, args[2], start.ToDouble(), axis, ReadIndexReduction(options));
+        var config = ParseOptions(optionTable, options, context, model, null, end.ToDouble() - start.ToDouble());
         // Defaults to 3 intervals.
         int intervals = args.Length >= 7 ? WorksheetModel.ReadInt(args[6], context, "число участков", 2, 8) : 3;
         // This is an early estimate: intervals × (OutputIntervals + 1) rows × (outputs + equation
@@ -79,27 +79,27 @@ public sealed partial class AdvancedDaePlugin : IPluginLowLevelEvaluationFast, I
         return true;
     }
     static TNumber CreateCheckpoint(TMatrix trajectory, Store context) {
-        TrajectoryTables(trajectory, out var names, out var times, out var final, out _);
+        TrajectoryTables(trajectory, out var names, out var data, out var units, out _);
         var saved = SavedModels(trajectory);
         if (saved == null || saved.GetLength(0) == 0) throw CheckpointError(context, "DAE_CHECKPOINT_LEGACY", "Пересчитайте исходный лист. В этом результате отсутствует сохранённая модель.", "Recalculate the original worksheet. This result has no saved model.");
-        int last = times.GetLength(0) - 1, savedLast = saved.GetLength(0) - 1;
+        int last = data.GetLength(0) - 1, savedLast = saved.GetLength(0) - 1;
         // The last trajectory time must equal the time in column 1 of the last saved model row.
         // Otherwise the stored model would not be the one in force at the final state.
-        if (Cell(times, last, 0) != Cell(saved, savedLast, 1)) throw InvalidCheckpoint(context);
+        if (Cell(data, last, 0) != Cell(saved, savedLast, 1)) throw InvalidCheckpoint(context);
         string modelHash = SavedIdentity(ReadText(saved[savedLast, 2]), context);
         // The single state row copies every column of the final trajectory row.
         var stateValues = new TNumber[1, names.GetLength(1)];
-        for (int col = 0; col < stateValues.Length; col++) stateValues[0, col] = new TNumber(Cell(times, last, col));
+        for (int col = 0; col < stateValues.Length; col++) stateValues[0, col] = new TNumber(Cell(data, last, col));
         var state = new TMatrix(stateValues);
         string version = CheckpointProducer.ToString();
-        string checksum = CheckpointChecksum(version, modelHash, names, state, final, context);
+        string checksum = CheckpointChecksum(version, modelHash, names, state, units, context);
         return Matrix(new TNumber[,] {
             { Text(CheckpointSchema) },
             { Text(version) },
             { Text(modelHash) },
             { new TNumber(names) },
             { new TNumber(state) },
-            { new TNumber(final) },
+            { new TNumber(units) },
             { Text(checksum) } });
     }
     static TNumber RestartCheckpoint(TMatrix record, Entry[] arguments, Store context) {
@@ -130,15 +130,15 @@ public sealed partial class AdvancedDaePlugin : IPluginLowLevelEvaluationFast, I
                 }
                 // These are the expected column labels and units: "time", each output label, then
                 // "F:1"…"F:n". Add throws if two outputs share a label.
-                var axis = new Dictionary<string, MItem>(StringComparer.Ordinal) { { "time", worksheet.AxisUnit } };
-                foreach (var output in worksheet.Outputs) axis.Add(WorksheetModel.Label(output.Item1, output.Item2), output.Item3);
-                for (int i = 0; i < worksheet.EquationUnits.Length; i++) axis.Add("F:" + (i + 1), worksheet.EquationUnits[i]);
+                var expectedUnits = new Dictionary<string, MItem>(StringComparer.Ordinal) { { "time", worksheet.AxisUnit } };
+                foreach (var output in worksheet.Outputs) expectedUnits.Add(WorksheetModel.Label(output.Item1, output.Item2), output.Item3);
+                for (int i = 0; i < worksheet.EquationUnits.Length; i++) expectedUnits.Add("F:" + (i + 1), worksheet.EquationUnits[i]);
                 // Labels are unique (enforced by the checksum), so an equal count plus every name
                 // being found means the two label sets are the same.
-                if (axis.Count != names.GetLength(1)) throw InvalidCheckpoint(context);
+                if (expectedUnits.Count != names.GetLength(1)) throw InvalidCheckpoint(context);
                 for (int i = 0; i < names.GetLength(1); i++) {
                     string name = ReadText(names[0, i]);
-                    if (!axis.TryGetValue(name, out var expected)) throw InvalidCheckpoint(context);
+                    if (!expectedUnits.TryGetValue(name, out var expected)) throw InvalidCheckpoint(context);
                     WorksheetModel.RequireSame(expected, WorksheetModel.UnitOf(units[0, i].obj), false, name, LocalText(context, "Несовместимая размерность контрольной точки: ", "Incompatible checkpoint units: "));
                 }
             });
@@ -193,8 +193,7 @@ public sealed partial class AdvancedDaePlugin : IPluginLowLevelEvaluationFast, I
                 var terms = units[0, col].obj.ToTerms(); writer.Write(terms.Length);
                 foreach (var term in terms) { writer.Write(term.Text); writer.Write((int)term.Type); writer.Write(term.ArgsCount); }
             }
-            var bytes = stream.GetBuffer();
-            return Digest(bytes, (int)stream.Position);
+            return Digest(stream.GetBuffer(), (int)stream.Position);
         }
     }
     static void CheckAnalysisCancellation(Store context) { if (context.Cancel || context.ActionAborted) throw new OperationCanceledException(); }
@@ -215,7 +214,7 @@ public sealed partial class AdvancedDaePlugin : IPluginLowLevelEvaluationFast, I
         return JoinTrajectories(previous, next);
     }
     static Entry[] ContinuationInputs(TMatrix names, TMatrix data, TMatrix units, Entry[] args) {
-        var start = args[2];
+        var coordinate = args[2];
         var axis = WorksheetModel.UnitOf(units[0, 0].obj);
         int last = data.GetLength(0) - 1;
         var time = ToEntry(WorksheetModel.Scalar(Cell(data, last, 0), axis));
@@ -230,28 +229,28 @@ public sealed partial class AdvancedDaePlugin : IPluginLowLevelEvaluationFast, I
             // again.
             string baseName = label.TrimEnd('\'');
             bool hasDerivative = Array.IndexOf(labels, label + "'") >= 0;
-            bool algebraic = label == baseName;
+            bool unprimed = label == baseName;
             var state = new Entry(label, TermType.Function, time);
             var value = ToEntry(WithUnits(data, units, last, j));
-            bool derivative = !hasDerivative;
-            guesses.Add(new Entry(derivative ? "DAEGuess" : "≡", derivative ? TermType.Function : TermType.Operator, state, value));
+            bool useGuess = !hasDerivative;
+            guesses.Add(new Entry(useGuess ? "DAEGuess" : "≡", useGuess ? TermType.Function : TermType.Operator, state, value));
             // Unit declarations are built only for unprimed labels that have units. They are used
             // only when the caller gives no seventh argument.
-            if (algebraic && WorksheetModel.UnitOf(units[0, j].obj) != null) {
-                var endpoint = new Entry(label, TermType.Function, start);
+            if (unprimed && WorksheetModel.UnitOf(units[0, j].obj) != null) {
+                var endpoint = new Entry(label, TermType.Function, coordinate);
                 finalUnits.Add(new Entry("≡", TermType.Operator, endpoint, ToEntry(units[0, j])));
             }
         }
         // The order is equations, guesses, coordinate, start time taken from the last row, new
         // end, then options, events, units and method, each defaulting as shown.
-        var result = new List<Entry> { args[1], BlockOf(guesses), start, time, args[3], args.Length >= 5 ? args[4] : new Entry("0"), args.Length >= 6 ? args[5] : new Entry("0"), args.Length >= 7 ? args[6] : BlockOf(finalUnits) };
+        var result = new List<Entry> { args[1], BlockOf(guesses), coordinate, time, args[3], args.Length >= 5 ? args[4] : new Entry("0"), args.Length >= 6 ? args[5] : new Entry("0"), args.Length >= 7 ? args[6] : BlockOf(finalUnits) };
         if (args.Length == 8) result.Add(args[7]);
         return result.ToArray();
     }
     static TNumber JoinTrajectories(TMatrix previous, TMatrix next, int maxCells = 500000, Action check = null, Store context = null) {
-        TrajectoryTables(previous, out var names, out var data, out var units, out var sensitivity);
+        TrajectoryTables(previous, out var names, out var data, out var units, out var dense);
         var labels = Enumerable.Range(0, names.GetLength(1)).Select(j => ReadText(names[0, j])).ToArray();
-        TrajectoryTables(next, out var nextNames, out var nextData, out var nextUnits, out var nextSensitivity);
+        TrajectoryTables(next, out var nextNames, out var nextData, out var nextUnits, out var nextDense);
         if (names.GetLength(1) != nextNames.GetLength(1)) throw new ArgumentException("Продолжение изменило число рядов модели.");
         var nextOrder = new int[labels.Length];
         // Columns are matched by label, so the continuation may reorder them but must keep every
@@ -266,9 +265,9 @@ public sealed partial class AdvancedDaePlugin : IPluginLowLevelEvaluationFast, I
         if (markers == null || nextMarkers == null) throw new ArgumentException("Повреждён журнал событий.");
         if (context != null) {
             long rows = data.GetLength(0) + nextData.GetLength(0);
-            // If only one side has a sensitivity table, the other side's data rows stand in for it
+            // If only one side has a dense table, the other side's data rows stand in for it
             // in the count.
-            if (sensitivity != null || nextSensitivity != null) rows += (sensitivity ?? data).GetLength(0) + (nextSensitivity ?? nextData).GetLength(0);
+            if (dense != null || nextDense != null) rows += (dense ?? data).GetLength(0) + (nextDense ?? nextData).GetLength(0);
             // This budget check runs only when a context is given. JoinRows still enforces its own
             // fixed 500000 cap.
             if (rows * labels.Length > maxCells) throw new ArgumentException(LocalText(context, "Объединённая траектория превысит MaxResultCells.", "The combined trajectory would exceed MaxResultCells."));
@@ -277,27 +276,27 @@ public sealed partial class AdvancedDaePlugin : IPluginLowLevelEvaluationFast, I
         // junction time appears twice.
         var markerJoin = JoinRows(markers, nextMarkers, null, 1, check);
         var dataJoin = JoinRows(data, nextData, nextOrder, 0, check);
-        var sensitivityJoin = sensitivity == null && nextSensitivity == null ? new TNumber(0.0) : JoinRows(sensitivity ?? data, nextSensitivity ?? nextData, nextOrder, 0, check);
-        var joinedDiagnostics = ContinuationDiagnostics(PublicDiagnostics(next[7, 0]), sensitivityJoin.obj is TMatrix);
+        var denseJoin = dense == null && nextDense == null ? new TNumber(0.0) : JoinRows(dense ?? data, nextDense ?? nextData, nextOrder, 0, check);
+        var joinedDiagnostics = ContinuationDiagnostics(PublicDiagnostics(next[7, 0]), denseJoin.obj is TMatrix);
         var joinedModels = JoinSavedModels(previous, next);
         if (joinedModels != null) joinedDiagnostics = WithSavedModels(joinedDiagnostics, joinedModels);
         return Matrix(new TNumber[,] {
             { Text(Magic) }, { previous[1, 0] }, { dataJoin }, { Text("Последний сегмент. " + ReadText(next[3, 0])) },
-            { markerJoin }, { previous[5, 0] }, { sensitivityJoin }, { joinedDiagnostics } });
+            { markerJoin }, { previous[5, 0] }, { denseJoin }, { joinedDiagnostics } });
     }
     static Entry BlockOf(List<Entry> entries) {
         // An empty block becomes the literal 0. Otherwise the result is sys(entries…, count, 1).
         return entries.Count == 0 ? new Entry("0") : new Entry("sys", TermType.Function, entries.Concat(new[] { ToEntry(new TNumber(entries.Count)), new Entry("1") }).ToArray());
     }
-    static TNumber JoinRows(TMatrix first, TMatrix last, int[] lastOrder, int skip, Action check = null) {
-        int rows = first.GetLength(0), nextRows = last.GetLength(0), columns = first.GetLength(1);
+    static TNumber JoinRows(TMatrix firstTable, TMatrix secondTable, int[] secondOrder, int skip, Action check = null) {
+        int rows = firstTable.GetLength(0), nextRows = secondTable.GetLength(0), columns = firstTable.GetLength(1);
         if ((long)(rows + nextRows - skip) * columns > 500000) throw new ArgumentException("Объединённая траектория превысит 500 000 элементов.");
         var result = new TNumber[rows + nextRows - skip, columns];
         // The cancellation callback is polled once every 256 rows.
-        for (int i = 0; i < rows; i++) { if ((i & 255) == 0) check?.Invoke(); for (int j = 0; j < columns; j++) result[i, j] = first[i, j]; }
-        // lastOrder maps each result column to its column in the second table; null keeps the same
+        for (int i = 0; i < rows; i++) { if ((i & 255) == 0) check?.Invoke(); for (int j = 0; j < columns; j++) result[i, j] = firstTable[i, j]; }
+        // secondOrder maps each result column to its column in the second table; null keeps the same
         // positions.
-        for (int i = skip; i < nextRows; i++) { if ((i & 255) == 0) check?.Invoke(); for (int j = 0; j < columns; j++) result[rows + i - skip, j] = last[i, lastOrder == null ? j : lastOrder[j]]; }
+        for (int i = skip; i < nextRows; i++) { if ((i & 255) == 0) check?.Invoke(); for (int j = 0; j < columns; j++) result[rows + i - skip, j] = secondTable[i, secondOrder == null ? j : secondOrder[j]]; }
         return Matrix(result);
     }
     /// <summary>
@@ -305,11 +304,11 @@ public sealed partial class AdvancedDaePlugin : IPluginLowLevelEvaluationFast, I
     /// source table.
     /// </summary>
     static TNumber ContinuationDiagnostics(TNumber source, bool dense) {
-        var first = source.obj as TMatrix;
-        var diagnostics = new TNumber[first.GetLength(0) + 2, 2];
-        for (int i = 0; i < first.GetLength(0); i++) { diagnostics[i, 0] = first[i, 0]; diagnostics[i, 1] = first[i, 1]; }
-        diagnostics[first.GetLength(0), 0] = Text("Scope"); diagnostics[first.GetLength(0), 1] = Text("last segment");
-        diagnostics[first.GetLength(0) + 1, 0] = Text("JoinedDense"); diagnostics[first.GetLength(0) + 1, 1] = new TNumber(dense ? 1.0 : 0.0);
+        var table = source.obj as TMatrix;
+        var diagnostics = new TNumber[table.GetLength(0) + 2, 2];
+        for (int i = 0; i < table.GetLength(0); i++) { diagnostics[i, 0] = table[i, 0]; diagnostics[i, 1] = table[i, 1]; }
+        diagnostics[table.GetLength(0), 0] = Text("Scope"); diagnostics[table.GetLength(0), 1] = Text("last segment");
+        diagnostics[table.GetLength(0) + 1, 0] = Text("JoinedDense"); diagnostics[table.GetLength(0) + 1, 1] = new TNumber(dense ? 1.0 : 0.0);
         return Matrix(diagnostics);
     }
     public MenuButton[] GetMenuItem(SessionProfile profile) {

@@ -228,8 +228,8 @@ namespace AdvancedDae.SMathPlugin
             Entry zero = new Entry("0");
             // The fixed value is passed twice, and missing optional arguments become the literal
             // 0.
-            var base2 = new[] { args[0], args[1], args[2], args[3], args[3], zero, zero, args.Length >= 5 ? args[4] : zero };
-            var model = new WorksheetModel(context, base2, args[2], input, inputUnit, true); tolerance = 1e-9;
+            var modelArgs = new[] { args[0], args[1], args[2], args[3], args[3], zero, zero, args.Length >= 5 ? args[4] : zero };
+            var model = new WorksheetModel(context, modelArgs, args[2], input, inputUnit, true); tolerance = 1e-9;
             // The tolerance must be dimensionless.
             if (args.Length == 6) { var tol = WorksheetModel.ReadNumber(args[5], context, "допуск"); WorksheetModel.RequireSame(WorksheetModel.UnitOf(tol), null, false, "допуск", "Ошибка размерности: "); tolerance = Real(tol, "допуск"); }
             // A steady state has all derivatives zero, so any fixed nonzero derivative contradicts
@@ -265,8 +265,8 @@ namespace AdvancedDae.SMathPlugin
 
         private static TNumber Sweep(Entry[] args, Store context)
         {
-            int parameters = args.Length - 2;
-            var scenario = new DynamicsScenario(args[0], args[1], context, parameters);
+            int parameterCount = args.Length - 2;
+            var scenario = new DynamicsScenario(args[0], args[1], context, parameterCount);
             var ranges = args.Skip(2).Select((e, i) => DynamicsVector(WorksheetModel.Eval(e, context), "набор параметра " + (i + 1))).ToArray();
             // The product is checked in long before multiplying, so the int never overflows and no
             // more than 256 combinations are run. DynamicsVector rejects empty ranges, so total is
@@ -277,18 +277,18 @@ namespace AdvancedDae.SMathPlugin
                 // value must share the unit of the first dimensioned entry.
                 foreach (var value in range) { double raw = Real(value.obj, "значение параметра"); WorksheetModel.RequireSame(WorksheetModel.UnitOf(value.obj), unit, raw == 0 && !value.obj.HasUnits, "набор параметра", "Ошибка размерности: "); } }
             var check = DynamicsCancellation(context);
-            var results = new TNumber[total, parameters + 2]; long storedBudget = 0; bool storedBudgetExhausted = false;
+            var results = new TNumber[total, parameterCount + 2]; long storedBudget = 0; bool storedBudgetExhausted = false;
             for (int row = 0; row < total; row++)
             {
                 check();
-                var values = new TNumber[parameters]; int remainder = row;
+                var values = new TNumber[parameterCount]; int remainder = row;
                 // Decodes the row as a mixed-radix number with the last parameter varying fastest.
                 // For ranges of lengths 2 and 3, row 4 gives index 1 in the first range (4 / 3 =
                 // 1) and index 1 in the second (4 % 3 = 1).
-                for (int i = parameters - 1; i >= 0; i--) { values[i] = ranges[i][remainder % ranges[i].Length]; results[row, i] = values[i]; remainder /= ranges[i].Length; }
+                for (int i = parameterCount - 1; i >= 0; i--) { values[i] = ranges[i][remainder % ranges[i].Length]; results[row, i] = values[i]; remainder /= ranges[i].Length; }
                 if (storedBudgetExhausted)
                 {
-                    SetSweepError(results, row, parameters, "[RESULT_LIMIT] Превышен суммарный бюджет результатов DAESweep."); continue;
+                    SetSweepError(results, row, parameterCount, "[RESULT_LIMIT] Превышен суммарный бюджет результатов DAESweep."); continue;
                 }
                 try
                 {
@@ -300,15 +300,15 @@ namespace AdvancedDae.SMathPlugin
                     if (storedBudget > 500000)
                     {
                         storedBudgetExhausted = true;
-                        SetSweepError(results, row, parameters, "[RESULT_LIMIT] Превышен суммарный бюджет результатов DAESweep."); continue;
+                        SetSweepError(results, row, parameterCount, "[RESULT_LIMIT] Превышен суммарный бюджет результатов DAESweep."); continue;
                     }
-                    results[row, parameters] = Text("ok"); results[row, parameters + 1] = trajectory;
+                    results[row, parameterCount] = Text("ok"); results[row, parameterCount + 1] = trajectory;
                 }
                 catch (InterruptCalculationException) { throw; }
                 catch (OperationCanceledException) { throw; }
-                catch (GeneralException ex) { SetSweepError(results, row, parameters, ex.GetErrorText(context.SessionProfile)); }
-                catch (ArgumentException ex) { SetSweepError(results, row, parameters, ex.Message); }
-                catch (DaeSolveException ex) { SetSweepError(results, row, parameters, ex.Message); }
+                catch (GeneralException ex) { SetSweepError(results, row, parameterCount, ex.GetErrorText(context.SessionProfile)); }
+                catch (ArgumentException ex) { SetSweepError(results, row, parameterCount, ex.Message); }
+                catch (DaeSolveException ex) { SetSweepError(results, row, parameterCount, ex.Message); }
             }
             return Matrix(results);
         }
@@ -321,10 +321,10 @@ namespace AdvancedDae.SMathPlugin
             // Nested matrices are counted only in column 0, starting from the second row.
             for (int row = 1; row < record.GetLength(0); row++)
                 if (record[row, 0].obj is TMatrix nested) count += nested.Length();
-            var modelVariables = SavedModels(record);
-            if (modelVariables != null)
-                for (int row = 0; row < modelVariables.GetLength(0); row++)
-                    count += (ReadText(modelVariables[row, 2]).Length + 7L) / 8L;
+            var savedModels = SavedModels(record);
+            if (savedModels != null)
+                for (int row = 0; row < savedModels.GetLength(0); row++)
+                    count += (ReadText(savedModels[row, 2]).Length + 7L) / 8L;
             return count;
         }
 

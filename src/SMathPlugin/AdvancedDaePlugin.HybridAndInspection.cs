@@ -34,17 +34,17 @@ namespace AdvancedDae.SMathPlugin
                 if (modes.ContainsKey(name)) throw new ArgumentException(LocalText(context, "Повторяющийся режим ", "Duplicate mode ") + name);
                 modes.Add(name, new HybridMode { Name = name, Equations = mode.Items[1] });
             }
-            string start = HybridName(args[5], context);
+            string initialModeName = HybridName(args[5], context);
             HybridMode initialMode;
-            if (!modes.TryGetValue(start, out initialMode)) throw new ArgumentException(LocalText(context, "Неизвестный начальный режим ", "Unknown initial mode ") + start);
+            if (!modes.TryGetValue(initialModeName, out initialMode)) throw new ArgumentException(LocalText(context, "Неизвестный начальный режим ", "Unknown initial mode ") + initialModeName);
             Entry zero = new Entry("0");
             Entry[] shared = new Entry[] { initialMode.Equations, args[1], args[2], args[3], args[4], args.Length >= 8 ? args[7] : zero, zero, args.Length >= 9 ? args[8] : zero };
-            double start1, stop1;
-            MItem axis1;
+            double startTime, endTime;
+            MItem timeUnit;
             WorksheetOptions firstOptions;
-            initialMode.Worksheet = PrepareSolve(shared, context, out start1, out stop1, out axis1, out firstOptions);
+            initialMode.Worksheet = PrepareSolve(shared, context, out startTime, out endTime, out timeUnit, out firstOptions);
             initialMode.Options = firstOptions;
-            double time = start1;
+            double time = startTime;
             var run = new HybridRunScope { context = context, watch = watch, firstOptions = firstOptions, time = time, args = args };
             // Later modes take their start state from a transition, so their initial-condition
             // slot is zeroed.
@@ -85,19 +85,19 @@ namespace AdvancedDae.SMathPlugin
                 {
                     if (activeOptions.AutomaticStateScales) activeOptions.Solver.StateScales = null;
                     if (activeOptions.AutomaticResidualScales) activeOptions.Solver.ResidualScales = null;
-                    SetAutomaticScales(activeWorksheet, activeOptions.Solver, stop1 - start1, time, initial);
+                    SetAutomaticScales(activeWorksheet, activeOptions.Solver, endTime - startTime, time, initial);
                 }
                 Solution segment;
                 // A switch that lands exactly on the end time leaves a zero-length interval. The
                 // target mode is only initialized there instead of integrated, giving a one-point
                 // segment so the final mode's consistent state still ends the trajectory.
-                if (switches > 0 && time == stop1)
+                if (switches > 0 && time == endTime)
                 {
                     InitialResult initialResult = Solver.Initialize(activeWorksheet.Model, time, initial, activeOptions.Solver, CancellationToken.None);
                     segment = new Solution(activeWorksheet.Model, new List<double> { time }, new List<double[]> { initialResult.Values }, new List<double[]> { initialResult.Derivatives }, new List<double[]> { initialResult.Residuals }, new List<EventHit>(), initialResult.Diagnostics, new List<double> { time }, new List<double[]> { initialResult.Values }, new List<double[]> { initialResult.Derivatives }, activeOptions.Solver);
                 }
-                else segment = Solver.Solve(activeWorksheet.Model, time, stop1, initial, activeOptions.Solver);
-                TMatrix encodedSegment = CheckTrajectory(Encode(activeWorksheet, segment, axis1, activeOptions, run.ElapsedSeconds, run.ThrowIfStopped));
+                else segment = Solver.Solve(activeWorksheet.Model, time, endTime, initial, activeOptions.Solver);
+                TMatrix encodedSegment = CheckTrajectory(Encode(activeWorksheet, segment, timeUnit, activeOptions, run.ElapsedSeconds, run.ThrowIfStopped));
                 // Segments are joined under the first mode's result-cell limit.
                 trajectory = trajectory is null ? encodedSegment : CheckTrajectory(JoinTrajectories(trajectory, encodedSegment, firstOptions.MaxResultCells, run.ThrowIfStopped, context));
                 // A segment that ends without an event has reached the end time, so the run is
@@ -270,8 +270,7 @@ namespace AdvancedDae.SMathPlugin
                 }
                 // A zero row of M yields 0 ≡ f, an algebraic equation. Example: M = [[1,0],[0,0]]
                 // with variables x(t), z(t) and f = (v, x−1) gives 1·x′(t) ≡ v and 0 ≡ x−1.
-                Entry[] relation = { lhs ?? new Entry("0"), right[row] };
-                equations.Add(new Entry("≡", TermType.Operator, relation));
+                equations.Add(new Entry("≡", TermType.Operator, lhs ?? new Entry("0"), right[row]));
             }
             // The mass-matrix arguments sit one position later than in the solver layout. Absent
             // optional ones become 0.
@@ -284,12 +283,12 @@ namespace AdvancedDae.SMathPlugin
             Entry zero = new Entry("0");
             // The analysis point fills both the start and the end slot.
             Entry[] shared = { args[0], args[1], args[2], args[3], args[3], zero, zero, args.Length == 5 ? args[4] : zero };
-            WorksheetModel wrapper = new WorksheetModel(context, shared, args[2], axisInput.ToDouble(), WorksheetModel.UnitOf(axisInput), true);
-            return DescribeStructure(wrapper);
+            WorksheetModel worksheet = new WorksheetModel(context, shared, args[2], axisInput.ToDouble(), WorksheetModel.UnitOf(axisInput), true);
+            return DescribeStructure(worksheet);
         }
-        private static TNumber DescribeStructure(WorksheetModel wrapper)
+        private static TNumber DescribeStructure(WorksheetModel worksheet)
         {
-            Model model = wrapper.Model;
+            Model model = worksheet.Model;
             string[] names = model.Names;
             bool[,] graph = model.JacobianStructure();
             int n = model.Size;
@@ -405,14 +404,14 @@ namespace AdvancedDae.SMathPlugin
             Entry[] args = call.Items;
             // For DAEJacobian, args[4] is the matrix kind, so the two optional arguments start one
             // position later.
-            int optionsIndex = isJacobian ? 5 : 4;
-            Entry options = args.Length > optionsIndex ? args[optionsIndex] : new Entry("0");
-            Entry optionUnit = args.Length > optionsIndex + 1 ? args[optionsIndex + 1] : null;
+            int unitsIndex = isJacobian ? 5 : 4;
+            Entry units = args.Length > unitsIndex ? args[unitsIndex] : new Entry("0");
+            Entry options = args.Length > unitsIndex + 1 ? args[unitsIndex + 1] : null;
             // The analysis point fills both the start and the end slot.
-            Entry[] modelArgs = { args[0], args[1], args[2], args[3], args[3], new Entry("0"), new Entry("0"), options };
-            if (call.Text == "DAECheck") { result = CheckModel(modelArgs, optionUnit, context); return true; }
+            Entry[] modelArgs = { args[0], args[1], args[2], args[3], args[3], new Entry("0"), new Entry("0"), units };
+            if (call.Text == "DAECheck") { result = CheckModel(modelArgs, options, context); return true; }
             WorksheetOptions config;
-            WorksheetModel worksheet = InspectionModel(modelArgs, optionUnit, context, out config);
+            WorksheetModel worksheet = InspectionModel(modelArgs, options, context, out config);
             // Index and reduction use the model alone. Initialization runs only for DAEInit,
             // DAELinearize and DAEJacobian.
             if (call.Text == "DAEIndex") { result = IndexTable(worksheet); return true; }
@@ -447,8 +446,8 @@ namespace AdvancedDae.SMathPlugin
             {
                 if (jacobianKind != "combined") throw new ArgumentException("Последний аргумент cj применим только к combined.");
                 // cj is read in units of one over the axis unit, and stays 1 when omitted.
-                MItem interval = WorksheetModel.QuotientUnit(null, worksheet.AxisUnit);
-                cj = OptionNumber(WorksheetModel.Eval(args[7], context), interval, "коэффициент cj", true);
+                MItem inverseAxisUnit = WorksheetModel.QuotientUnit(null, worksheet.AxisUnit);
+                cj = OptionNumber(WorksheetModel.Eval(args[7], context), inverseAxisUnit, "коэффициент cj", true);
             }
             result = JacobianMatrix(worksheet, initial, jacobianKind, normalised, cj, config.Solver, 1.0);
             return true;

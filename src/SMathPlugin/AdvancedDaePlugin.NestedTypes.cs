@@ -205,10 +205,10 @@ namespace AdvancedDae.SMathPlugin {
                     if (residual) throw new DaeSolveException("RESIDUAL_MODEL_UNAVAILABLE", t, "В старом результате сохранены только узловые невязки. Пересчитайте исходную модель или запросите узел таблицы.");
                     return AtSeries(names, data, units, dense, column, t, 0);
                 }
-                int state = Array.IndexOf(states, name); bool basic = differential.Any(flag => !flag);
+                int state = Array.IndexOf(states, name); bool hasAlgebraic = differential.Any(flag => !flag);
                 // When the model has algebraic states, an algebraic state and every residual are
                 // recomputed from the model at t rather than interpolated.
-                if (residual || (basic && state >= 0 && !differential[state])) {
+                if (residual || (hasAlgebraic && state >= 0 && !differential[state])) {
                     Evaluate(t);
                     if (!residual) return WithUnit(column, pointValues[state]);
                     int equation;
@@ -218,7 +218,7 @@ namespace AdvancedDae.SMathPlugin {
                 }
                 // A primed column of a differential state is taken from the model derivative. This
                 // is skipped when a state is itself named with the prime.
-                if (basic && name.EndsWith("'", StringComparison.Ordinal)) {
+                if (hasAlgebraic && name.EndsWith("'", StringComparison.Ordinal)) {
                     state = Array.IndexOf(states, name.Substring(0, name.Length - 1));
                     if (state >= 0 && differential[state] && !states.Contains(name)) { Evaluate(t); return WithUnit(column, pointDerivatives[state]); }
                 }
@@ -236,7 +236,7 @@ namespace AdvancedDae.SMathPlugin {
                 for (int i = 0; i < states.Length; i++) { int col; if (!columns.TryGetValue(states[i], out col)) throw new ArgumentException("В траектории отсутствует сохранённое состояние «" + states[i] + "»."); y[i] = AtSeries(names, data, units, dense, col, t, 0).obj.ToDouble(); if (differential[i]) { int deriv; if (!columns.TryGetValue(states[i] + "'", out deriv)) throw new ArgumentException("В траектории отсутствует сохранённая производная «" + states[i] + "»."); yp[i] = AtSeries(names, data, units, dense, deriv, t, 0).obj.ToDouble(); } }
                 // With algebraic states, the interpolated point is projected onto the constraints.
                 // Otherwise the residual is evaluated directly at the interpolated values.
-                if (differential.Any(flag => !flag)) { InitialResult exact = Solver.ProjectAlgebraic(model, t, y, yp, options, default(CancellationToken)); pointValues = exact.Values; pointDerivatives = exact.Derivatives; pointResiduals = exact.Residuals; }
+                if (differential.Any(flag => !flag)) { InitialResult projected = Solver.ProjectAlgebraic(model, t, y, yp, options, default(CancellationToken)); pointValues = projected.Values; pointDerivatives = projected.Derivatives; pointResiduals = projected.Residuals; }
                 else { pointValues = y; pointDerivatives = yp; pointResiduals = new double[model.OriginalEquationCount]; model.OriginalResidual(t, y, yp, pointResiduals); }
                 if (Array.Exists(pointResiduals, value => !Expr.Finite(value))) throw new DaeSolveException("NONFINITE_RESIDUAL", t, "Невязка плотного вывода не является конечной.");
                 lastTime = t;

@@ -87,11 +87,10 @@ namespace AdvancedDae.SMathPlugin {
                 else steps = DynamicsVector(fourth, "шаги чувствительности");
             }
             if (args.Length == 5) mode = ReadText(WorksheetModel.Eval(args[4], context));
-            bool normal = mode == "normalized";
-            if (!normal && mode != "physical")
+            bool normalized = mode == "normalized";
+            if (!normalized && mode != "physical")
                 throw new ArgumentException("Режим: «physical» или «normalized».");
-            MItem[] stateUnits;
-            return Matrix(SensitivityTable(scenario, parameters, steps, normal, context, out stateUnits));
+            return Matrix(SensitivityTable(scenario, parameters, steps, normalized, context, out _));
         }
 
         /// <summary>
@@ -120,7 +119,7 @@ namespace AdvancedDae.SMathPlugin {
         }
 
         private static TNumber[,] SensitivityTable(
-            DynamicsScenario scenario, TNumber[] parameters, TNumber[] steps, bool normal,
+            DynamicsScenario scenario, TNumber[] parameters, TNumber[] steps, bool normalized,
             Store context, out MItem[] stateUnits) {
             int p = parameters.Length;
             if (steps != null && steps.Length != p)
@@ -134,7 +133,7 @@ namespace AdvancedDae.SMathPlugin {
                     if (Real(value, "параметр") == 0 && !value.HasUnits && step.HasUnits)
                         parameters[i] = WorksheetModel.Scalar(0, WorksheetModel.UnitOf(step));
                 }
-            Action cancelled = DynamicsCancellation(context);
+            Action check = DynamicsCancellation(context);
             var nominal = new DynamicsView(scenario.Evaluate(parameters, null), null);
             int n = nominal.StateColumns.Length;
             stateUnits = nominal.StateColumns.Select(nominal.Unit).ToArray();
@@ -149,7 +148,7 @@ namespace AdvancedDae.SMathPlugin {
             for (int row = 0; row < nominal.Time.Length; row++)
                 result[row, 0] = WorksheetModel.Scalar(nominal.Time[row], nominal.Unit(0));
             for (int pi = 0; pi < p; pi++) {
-                cancelled();
+                check();
                 TNumber center = parameters[pi];
                 MItem parameterUnit = WorksheetModel.UnitOf(center.obj);
                 double m = Real(center.obj, "параметр");
@@ -185,7 +184,7 @@ namespace AdvancedDae.SMathPlugin {
                     throw new ArgumentException("Возмущённые траектории не покрывают исходный интервал. Проверьте терминальные события.");
                 // The half-step trajectories are solved at most once per parameter, only when the
                 // first point needs them. They are then shared by every state and row.
-                DynamicsView firstH = null, firstLow = null;
+                DynamicsView halfHigh = null, halfLow = null;
                 double fineHigh = m + 0.5 * h, fineLow = m - 0.5 * h;
                 for (int column = 0; column < n; column++) {
                     int state = nominal.StateColumns[column];
@@ -194,20 +193,20 @@ namespace AdvancedDae.SMathPlugin {
                     WorksheetModel.RequireSame(positive.Unit(positiveColumn), nominal.Unit(state), false, "состояние чувствительности", "Ошибка размерности: ");
                     WorksheetModel.RequireSame(negative.Unit(negativeColumn), nominal.Unit(state), false, "состояние чувствительности", "Ошибка размерности: ");
                     // In physical mode the unit is the state unit divided by the parameter unit.
-                    MItem sensitivityUnit = normal ? null : DynamicsQuotient(nominal.Unit(state), parameterUnit);
+                    MItem sensitivityUnit = normalized ? null : DynamicsQuotient(nominal.Unit(state), parameterUnit);
                     for (int row = 0; row < nominal.Time.Length; row++) {
                         double time = nominal.Time[row];
-                        double oldValue = nominal.At(state, time, 0);
+                        double nominalValue = nominal.At(state, time, 0);
                         double plus = positive.At(positiveColumn, time, 0);
                         double minus = negative.At(negativeColumn, time, 0);
                         // Divides by the distances actually representable in double (high - m, m -
                         // low) rather than by h.
-                        double oneSidedHigh = (plus - oldValue) / (high - m);
-                        double oneSidedLow = (oldValue - minus) / (m - low);
+                        double oneSidedHigh = (plus - nominalValue) / (high - m);
+                        double oneSidedLow = (nominalValue - minus) / (m - low);
                         double oneSidedError = Math.Abs(oneSidedHigh - oneSidedLow);
                         // Rough rounding-noise level of a difference quotient: 1e-11 of the
                         // largest magnitude, divided by the step.
-                        double roundingError = 1e-11 * Math.Max(Math.Abs(oldValue),
+                        double roundingError = 1e-11 * Math.Max(Math.Abs(nominalValue),
                             Math.Max(Math.Abs(plus), Math.Abs(minus))) / h;
                         double value = (plus - minus) / (high - low);
                         // Forward and backward differences are compared. Refinement starts when
@@ -217,41 +216,41 @@ namespace AdvancedDae.SMathPlugin {
                         if (oneSidedError > Math.Max(roundingError,
                                 0.15 * Math.Max(Math.Abs(oneSidedLow), Math.Abs(oneSidedHigh))) &&
                             fineHigh > m && fineLow < m) {
-                            if (firstH == null) {
-                                cancelled();
+                            if (halfHigh == null) {
+                                check();
                                 probes[pi] = WorksheetModel.Scalar(fineHigh, parameterUnit);
-                                firstH = new DynamicsView(scenario.Evaluate(probes, null), null);
+                                halfHigh = new DynamicsView(scenario.Evaluate(probes, null), null);
                                 probes[pi] = WorksheetModel.Scalar(fineLow, parameterUnit);
-                                firstLow = new DynamicsView(scenario.Evaluate(probes, null), null);
+                                halfLow = new DynamicsView(scenario.Evaluate(probes, null), null);
                             }
-                            if (time < firstH.Start || time > firstH.End ||
-                                time < firstLow.Start || time > firstLow.End)
+                            if (time < halfHigh.Start || time > halfHigh.End ||
+                                time < halfLow.Start || time > halfLow.End)
                                 throw new ArgumentException("Уточнённые траектории не покрывают интервал чувствительности.");
-                            double firstValue = firstH.At(firstH.Find(nominal.Name(state)), time, 0);
-                            double secondValue = firstLow.At(
-                                firstLow.Find(nominal.Name(state)), time, 0);
-                            double secondError = Math.Abs(
-                                (firstValue - oldValue) / (fineHigh - m) -
-                                (oldValue - secondValue) / (m - fineLow));
+                            double halfHighValue = halfHigh.At(halfHigh.Find(nominal.Name(state)), time, 0);
+                            double halfLowValue = halfLow.At(
+                                halfLow.Find(nominal.Name(state)), time, 0);
+                            double halfStepError = Math.Abs(
+                                (halfHighValue - nominalValue) / (fineHigh - m) -
+                                (nominalValue - halfLowValue) / (m - fineLow));
                             // If halving the step removed less than a quarter of the one-sided
                             // disagreement, and that disagreement is above rounding noise, the
                             // derivative counts as unresolved (for example a kink at the nominal
                             // value). The whole table then fails rather than returning a doubtful
                             // entry.
-                            if (secondError >= 0.75 * oneSidedError && secondError > 2 * roundingError)
+                            if (halfStepError >= 0.75 * oneSidedError && halfStepError > 2 * roundingError)
                                 throw new DaeSolveException("SENSITIVITY_UNRESOLVED", time,
                                     "Односторонние оценки чувствительности расходятся. " +
                                     "Проверьте излом, шаг параметра и допуски", 0);
                             // Central difference over the half step, divided by the actual rounded
                             // distance between the probes.
-                            value = (firstValue - secondValue) / (fineHigh - fineLow);
+                            value = (halfHighValue - halfLowValue) / (fineHigh - fineLow);
                         }
                         // Normalized mode scales by m / x, giving a dimensionless value. A zero
                         // state makes it undefined, while m = 0 gives 0.
-                        if (normal) {
-                            if (oldValue == 0)
+                        if (normalized) {
+                            if (nominalValue == 0)
                                 throw new ArgumentException("Нормированная чувствительность неопределена при нулевом состоянии.");
-                            value *= m / oldValue;
+                            value *= m / nominalValue;
                         }
                         if (!Expr.Finite(value))
                             throw new ArgumentException("Чувствительность вышла за диапазон double.");
@@ -496,13 +495,13 @@ namespace AdvancedDae.SMathPlugin {
                     (current.Text == "mat" || current.Text == "sys") &&
                     current.ArgsCount == count + 2)
                     return current.Items;
-                Definition value;
+                Definition definition;
                 if (current.Type != TermType.Operand || current.ArgsCount != 0 ||
-                    !context.Contains(current, out value) || value == null ||
-                    value.IsDeleted || value.IsTerminator || value.IsProgram ||
-                    value.Result == null)
+                    !context.Contains(current, out definition) || definition == null ||
+                    definition.IsDeleted || definition.IsTerminator || definition.IsProgram ||
+                    definition.Result == null)
                     return null;
-                current = WorksheetModel.Unwrap(value.Result);
+                current = WorksheetModel.Unwrap(definition.Result);
             }
             return null;
         }

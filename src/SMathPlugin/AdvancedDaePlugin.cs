@@ -82,8 +82,8 @@ namespace AdvancedDae.SMathPlugin {
     // The trajectory is read before the flag is set, so evaluating the first argument runs outside
     // the nesting guard.
     case "DAEContinue":if(value.ArgsCount<4||value.ArgsCount>8)return false;if(solving)throw new ArgumentException("Вложенный вызов интегрирования внутри модели недопустим.");var trajectory=ReadTrajectory(value.Items[0],context);solving=true;try{result=ToEntry(ContinueTrajectory(trajectory,value.Items,context));}finally{solving=false;}break;
-    case "DAEHybrid":case "DAEVerify":bool hybrid=value.Text=="DAEHybrid";int verificationCount=value.ArgsCount;
-                                      if(hybrid?verificationCount<7||verificationCount>9:verificationCount<1||verificationCount>3)return false;
+    case "DAEHybrid":case "DAEVerify":bool hybrid=value.Text=="DAEHybrid";int argumentCount=value.ArgsCount;
+                                      if(hybrid?argumentCount<7||argumentCount>9:argumentCount<1||argumentCount>3)return false;
                                       if(solving)throw new ArgumentException(LocalText(context,"Вложенный вызов интегрирования внутри модели недопустим.","Nested integration inside a model is unsupported."));solving=true;try{result=ToEntry(hybrid?SolveHybrid(value.Items,context):VerifyTrajectory(value.Items,context));}finally{solving=false;}break;
     case "DAEFit":if(value.ArgsCount!=6)return false;if(solving)throw new ArgumentException(LocalText(context,"Вложенный подбор внутри модели недопустим.","Nested fitting inside a model is unsupported."));result=ToEntry(ParameterFit(value.Items,context));break;
     case "DAEMode":case "DAETransition":throw new ArgumentException(value.Text+LocalText(context," используется в блоке DAEHybrid.", " is used inside a DAEHybrid block."));
@@ -93,17 +93,17 @@ namespace AdvancedDae.SMathPlugin {
     case "DAEEvent":throw new ArgumentException("DAEEvent используется внутри блока событий DAESolve.");
     case "DAEGuess":throw new ArgumentException("DAEGuess записывается внутри блока начальных условий DAESolve.");
     case "DAENames":case "DAEVar":case "DAEEvents":case "DAETime":case "DAEData":case "DAEXY":case "DAEAt":case "DAEDiagnostics":
-     bool extraColumn=value.Text=="DAEAt"||value.Text=="DAEVar"||value.Text=="DAEXY"||value.Text=="DAEDiagnostics";
+     bool acceptsExtraArgument=value.Text=="DAEAt"||value.Text=="DAEVar"||value.Text=="DAEXY"||value.Text=="DAEDiagnostics";
      int required=value.Text=="DAEAt"?2:1;
      // DAEAt takes 2 arguments, or 3 with a series name. DAEVar, DAEXY and DAEDiagnostics take 1
      // or 2. The rest take exactly 1.
-     if(value.ArgsCount!=required && !(extraColumn&&value.ArgsCount==required+1))return false;
+     if(value.ArgsCount!=required && !(acceptsExtraArgument&&value.ArgsCount==required+1))return false;
      result=ToEntry(ReadResult(value.Text,value.Items,context));break;
      default:
       // Handler families are tried in this order and the first match wins. Returning false leaves
       // the call to other plug-ins.
-      TNumber inspectionResult;if(!TryInspection(value,context,out inspectionResult)&&!TryDynamics(value,context,out inspectionResult)&&!TryProcess(value,context,out inspectionResult)&&!TryEquilibria(value,context,out inspectionResult)&&!TryCheckpoint(value,context,out inspectionResult)&&!TryMonitoring(value,context,out inspectionResult)&&!TryPencil(value,context,out inspectionResult))return false;
-      result=ToEntry(inspectionResult);break;
+      TNumber handlerResult;if(!TryInspection(value,context,out handlerResult)&&!TryDynamics(value,context,out handlerResult)&&!TryProcess(value,context,out handlerResult)&&!TryEquilibria(value,context,out handlerResult)&&!TryCheckpoint(value,context,out handlerResult)&&!TryMonitoring(value,context,out handlerResult)&&!TryPencil(value,context,out handlerResult))return false;
+      result=ToEntry(handlerResult);break;
    }return true;
   }catch(InterruptCalculationException){throw;
   }catch(OperationCanceledException){throw new InterruptCalculationException();
