@@ -65,23 +65,23 @@ namespace AdvancedDae.SMathPlugin
                 throw InvalidMeasurements(context);
             int count = observations.GetLength(0);
             var times = new double[count]; var observed = new double[count];
-            var observedTimeUnits = new BaseEntry[count];
-            var observedValueUnits = new BaseEntry[count];
+            var observedTimeEntries = new BaseEntry[count];
+            var observedValueEntries = new BaseEntry[count];
             double amplitude = 0.0;
             // Pure literal matrices ignore the workbook display precision.
             bool exactMeasurementMatrix = IsFitMatrixLiteral(measurements) && measurements.ArgsCount == count * 2 + 2;
             for (int i = 0; i < count; i++) {
                 Tick();
-                observedTimeUnits[i] = ReadFitCell(observations, exactMeasurementMatrix ? measurements : null, i, 0, timeLabel, context);
-                observedValueUnits[i] = ReadFitCell(observations, exactMeasurementMatrix ? measurements : null, i, 1, valueLabel, context);
-                times[i] = FitNumber(observedTimeUnits[i], timeLabel, context);
-                observed[i] = FitNumber(observedValueUnits[i], valueLabel, context);
+                observedTimeEntries[i] = ReadFitCell(observations, exactMeasurementMatrix ? measurements : null, i, 0, timeLabel, context);
+                observedValueEntries[i] = ReadFitCell(observations, exactMeasurementMatrix ? measurements : null, i, 1, valueLabel, context);
+                times[i] = FitNumber(observedTimeEntries[i], timeLabel, context);
+                observed[i] = FitNumber(observedValueEntries[i], valueLabel, context);
                 amplitude = Math.Max(amplitude, Math.Abs(observed[i]));
             }
 
             var costs = new Dictionary<double, double>();
             double bestRms = double.PositiveInfinity, bestParameter = minimum;
-            TMatrix bestTrajectory = null; MItem observedTimeUnit = null, observedValueUnit = null;
+            TMatrix bestTrajectory = null; MItem bestTimeUnit = null, bestValueUnit = null;
             Func<double, double> Objective = delegate(double position) {
                 // Positions map linearly onto the bounds. The clamp keeps rounding of minimum +
                 // width at position 1 from leaving [minimum, maximum], so the endpoint statuses
@@ -94,7 +94,7 @@ namespace AdvancedDae.SMathPlugin
                 Tick();
                 TNumber parameterValue = WorksheetModel.Scalar(clipped, parameterUnit);
                 SMath.Math.Symbolic.MItem unit; var trajectory = scenario.Solve(parameterValue, series, Tick,
-                    observedTimeUnits, out unit);
+                    observedTimeEntries, out unit);
                 var trajectoryTimeUnit = WorksheetModel.UnitOf(trajectory[0, 0].obj);
                 var trajectoryValueUnit = WorksheetModel.UnitOf(trajectory[0, 1].obj);
                 // The trajectory must have at least count rows; only its first count rows are
@@ -116,8 +116,8 @@ namespace AdvancedDae.SMathPlugin
                         throw FitError(context, "FIT_TIMES",
                             "Измерения не совпадают с точками выходного ряда. Используйте таблицу с output = sample.",
                             "The measurements do not match the output sample points. Use a table with output = sample.");
-                    WorksheetModel.RequireSame(trajectoryValueUnit, WorksheetModel.UnitOf(observedValueUnits[i]),
-                        observedValueUnits[i].IzZero && !observedValueUnits[i].HasUnits,
+                    WorksheetModel.RequireSame(trajectoryValueUnit, WorksheetModel.UnitOf(observedValueEntries[i]),
+                        observedValueEntries[i].IzZero && !observedValueEntries[i].HasUnits,
                         valueLabel, LocalText(context, "Ошибка размерности: ", "Unit error: "));
                     double difference = trajectoryValues[i] - observed[i]; sum += difference * difference;
                 }
@@ -128,7 +128,7 @@ namespace AdvancedDae.SMathPlugin
                 // The strict comparison keeps the earliest parameter among equal errors. The units
                 // of that same trajectory become the reported units.
                 if (bestRms > error) { bestRms = error; bestParameter = clipped; bestTrajectory = trajectory;
-                    observedTimeUnit = trajectoryTimeUnit; observedValueUnit = trajectoryValueUnit; }
+                    bestTimeUnit = trajectoryTimeUnit; bestValueUnit = trajectoryValueUnit; }
                 return error;
             };
 
@@ -210,12 +210,12 @@ namespace AdvancedDae.SMathPlugin
                 { WorksheetModel.Scalar(bestParameter, parameterUnit) },
                 { Matrix(new TNumber[,] {
                     { Text("Status"), Text(status) },
-                    { Text("RMS"), WorksheetModel.Scalar(bestRms, observedValueUnit) },
+                    { Text("RMS"), WorksheetModel.Scalar(bestRms, bestValueUnit) },
                     { Text("Observations"), new TNumber(count) },
                     { Text("Evaluations"), new TNumber(costs.Count) },
                     { Text("ParameterUnit"), WorksheetModel.Scalar(1.0, parameterUnit) },
-                    { Text("SeriesUnit"), WorksheetModel.Scalar(1.0, observedValueUnit) },
-                    { Text("TimeUnit"), WorksheetModel.Scalar(1.0, observedTimeUnit) }
+                    { Text("SeriesUnit"), WorksheetModel.Scalar(1.0, bestValueUnit) },
+                    { Text("TimeUnit"), WorksheetModel.Scalar(1.0, bestTimeUnit) }
                 }) },
                 { bestTrajectory }
             });
@@ -403,15 +403,15 @@ namespace AdvancedDae.SMathPlugin
 
         static void AddProcessTerms(List<TermInfo> terms)
         {
-            string[] solve = {
+            string[] solveArguments = {
                 "имя f(t,y,lag)", "имя предыстории h(t)", "задержки", "начало", "конец",
                 "выходные интервалы", "относительный допуск", "абсолютные допуски",
                 "имя терминального события g(t,y)"
             };
             // DDESolve is registered for 6 to 9 arguments, the same range TryProcess accepts.
-            for (int count = 6; count <= solve.Length; ++count)
+            for (int count = 6; count <= solveArguments.Length; ++count)
                 terms.Add(Term("DDESolve", "Явная система с постоянными задержками. Метод шагов RK3(2).",
-                    solve.Take(count).ToArray()));
+                    solveArguments.Take(count).ToArray()));
             terms.Add(Term("DDEData", "Таблица координаты и состояний с физическими единицами.",
                 new[] { "решение DDESolve" }));
             terms.Add(Term("DDEAt", "Значение из кубического интерполянта.",
@@ -461,7 +461,7 @@ namespace AdvancedDae.SMathPlugin
             WorksheetModel.RequireSame(WorksheetModel.UnitOf(endEntry), axis,
                 endEntry.IzZero && !endEntry.HasUnits, "конец DDE", "Ошибка размерности: ");
             double start = startEntry.ToDouble(), end = endEntry.ToDouble();
-            int output = Integer(OptionNumber(WorksheetModel.Eval(args[5], context), null,
+            int outputIntervals = Integer(OptionNumber(WorksheetModel.Eval(args[5], context), null,
                 "выходные интервалы", false), 1, 10000);
             double[] lags = DynamicsVector(WorksheetModel.Eval(args[2], context), "задержки")
                 .Select(item => OptionNumber(item, axis, "задержка", false)).ToArray();
@@ -525,14 +525,14 @@ namespace AdvancedDae.SMathPlugin
             }
             // At t == start the history callback returns the cached initial vector, so history is
             // not re-evaluated there.
-            var model = DelayProcesses.Solve(delegate(double t, double[] y, double[,] lag) {
+            var solution = DelayProcesses.Solve(delegate(double t, double[] y, double[,] lag) {
                 return ProcessVector(DynamicsVector(DynamicsCall(rhs, context, new[] { WorksheetModel.Scalar(t, axis),
                     ProcessState(y, units), DelayLag(lag, units) }), "правая часть DDE"), rateUnits, "производная DDE");
             }, delegate(double t) { return t == start ? initialValues : ProcessVector(DynamicsVector(DynamicsCall(
                     history, context, new[] { WorksheetModel.Scalar(t, axis) }), "предыстория"), units, "предыстория DDE"); },
-                lags, start, end, output, relative, absoluteNumeric, events, delegate { check(); return false; },
+                lags, start, end, outputIntervals, relative, absoluteNumeric, events, delegate { check(); return false; },
                 Math.Min(50000, 199999 / (2 * units.Length + 1) - 1));
-            return EncodeDelay(model, axis, units);
+            return EncodeDelay(solution, axis, units);
         }
 
         static TNumber DelayLag(double[,] lag, MItem[] units)

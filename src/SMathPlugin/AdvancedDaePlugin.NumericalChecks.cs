@@ -215,14 +215,14 @@ namespace AdvancedDae.SMathPlugin
             string parameter = argumentEntry.Text;
             // A quoted argument is evaluated, and its text is used as the parameter name.
             if (parameter.StartsWith("\"", StringComparison.Ordinal)) parameter = ReadText(WorksheetModel.Eval(argumentEntry, context));
-            SMath.Math.Numeric.BaseEntry pn = WorksheetModel.ReadNumber(new Entry(parameter), context, "параметр " + parameter);
-            MItem pUnit = WorksheetModel.UnitOf(pn);
+            SMath.Math.Numeric.BaseEntry parameterValue = WorksheetModel.ReadNumber(new Entry(parameter), context, "параметр " + parameter);
+            MItem parameterUnit = WorksheetModel.UnitOf(parameterValue);
             double t = w.Start;
             double[] evaluate(double shift)
             {
                 using (Store ctx = new Store(context))
                 {
-                    ctx.AddDefinition(parameter, ToEntry(WorksheetModel.Scalar(shift, pUnit)));
+                    ctx.AddDefinition(parameter, ToEntry(WorksheetModel.Scalar(shift, parameterUnit)));
                     WorksheetModel shifted = new WorksheetModel(ctx, modelArgs, modelArgs[2], t, w.AxisUnit, true);
                     // A shifted parameter must rebuild the same state names and lowered row.
                     // Otherwise residual rows would not line up and the difference would be
@@ -236,7 +236,7 @@ namespace AdvancedDae.SMathPlugin
                     return r;
                 }
             }
-            double p0 = pn.ToDouble();
+            double p0 = parameterValue.ToDouble();
             // The step is relative to |p0| and becomes absolute only when p0 is exactly zero, so
             // it scales with the parameter's magnitude.
             double step = 6.055454452393343e-06 * (p0 == 0 ? 1.0 : Math.Abs(p0));
@@ -248,7 +248,7 @@ namespace AdvancedDae.SMathPlugin
                 // so only the parameter moves.
                 double d = (up[i] - down[i]) / (2 * step);
                 if (!Expr.Finite(d)) throw new ArgumentException("Производная по параметру вне числового диапазона.");
-                result[i, 0] = WorksheetModel.Scalar(d, WorksheetModel.QuotientUnit(w.ResidualUnits[i], pUnit));
+                result[i, 0] = WorksheetModel.Scalar(d, WorksheetModel.QuotientUnit(w.ResidualUnits[i], parameterUnit));
             }
             return Matrix(result);
         }
@@ -258,13 +258,13 @@ namespace AdvancedDae.SMathPlugin
             string T(string ru, string en) => LocalText(profile, ru, en);
             string solution = T("решение", "solution");
             terms.Add(Term("DAEConstraints", T("Контролирует невязки исходных уравнений по сохранённым узлам.", "Monitors original residuals at stored trajectory nodes."), new[] { solution, T("допуски по уравнениям", "row tolerances") }));
-            string q = T("Проверяет заданную сохраняемую величину на выходной сетке.", "Checks a specified conserved quantity at output nodes.");
+            string invariantDescription = T("Проверяет заданную сохраняемую величину на выходной сетке.", "Checks a specified conserved quantity at output nodes.");
             string value = T("ряд или функция", "series or function");
             string tolerance = T("абсолютный допуск", "absolute tolerance");
-            terms.Add(Term("DAEInvariant", q, new[] { solution, value, tolerance }));
+            terms.Add(Term("DAEInvariant", invariantDescription, new[] { solution, value, tolerance }));
             // Registered twice, once for the three-argument form and once for the four-argument
             // form with an explicit reference.
-            terms.Add(Term("DAEInvariant", q, new[] { solution, value, tolerance, T("опорное значение", "reference value") }));
+            terms.Add(Term("DAEInvariant", invariantDescription, new[] { solution, value, tolerance, T("опорное значение", "reference value") }));
         }
 
         static bool TryMonitoring(Entry call, Store context, out TNumber result)
@@ -283,8 +283,8 @@ namespace AdvancedDae.SMathPlugin
         }
         static TNumber MonitorConstraints(TMatrix trajectory, Entry tolerances, Store context)
         {
-            TMatrix names, values, units, instant;
-            TrajectoryTables(trajectory, out names, out values, out units, out instant);
+            TMatrix names, values, units, dense;
+            TrajectoryTables(trajectory, out names, out values, out units, out dense);
             // Column 0 is time. Only columns whose header starts with "F:" count as residual rows,
             // and each needs its own tolerance in the same order.
             int[] constraintRows = Enumerable.Range(1, names.GetLength(1) - 1).Where(i => (ReadText(names[0, i]) ?? "").StartsWith("F:", StringComparison.Ordinal)).ToArray();
@@ -292,10 +292,10 @@ namespace AdvancedDae.SMathPlugin
             TNumber[] limits = DynamicsVector(WorksheetModel.Eval(tolerances, context), toleranceName);
             if (constraintRows.Length == 0 || limits.Length != constraintRows.Length)
                 throw new ArgumentException(LocalText(context, "Укажите положительный допуск для каждой строки невязки.", "Supply a positive tolerance for every residual row."));
-            // The instant table is preferred when the trajectory carries one, and the values table
+            // The dense table is preferred when the trajectory carries one, and the values table
             // is the fallback.
-            TMatrix velocity = instant ?? values;
-            int nodes = velocity.GetLength(0);
+            TMatrix samples = dense ?? values;
+            int nodes = samples.GetLength(0);
             MItem timeUnit = WorksheetModel.UnitOf(units[0, 0].obj);
             TNumber[,] table = new TNumber[constraintRows.Length + 1, 8];
             string[] header = { "Residual", "Unit", "Tolerance", "MaxAbsolute", "At", "MaxOverTolerance", "IntegratedAbsolute", "Status" };
@@ -311,25 +311,25 @@ namespace AdvancedDae.SMathPlugin
                 if (!(tolerance > 0)) throw MonitorLimit(context);
                 // The first node seeds the maximum and its time, so a single-node trajectory
                 // reports that node with a zero integral.
-                double previousTime = Cell(velocity, 0, 0), best = previousTime, previousValue = Math.Abs(Cell(velocity, 0, row)), max = previousValue, integrated = 0;
+                double previousTime = Cell(samples, 0, 0), maxTime = previousTime, previousValue = Math.Abs(Cell(samples, 0, row)), max = previousValue, integrated = 0;
                 for (int node = 1; node < nodes; node++)
                 {
                     // Cancellation is polled on nodes 1, 257, 513 and so on, not on every node.
                     if ((node & 255) == 1) cancellation();
-                    double nodeTime = Cell(velocity, node, 0), value = Math.Abs(Cell(velocity, node, row));
+                    double nodeTime = Cell(samples, node, 0), value = Math.Abs(Cell(samples, node, row));
                     if (nodeTime < previousTime) throw new ArgumentException(LocalText(context, "Координаты траектории расположены не по порядку.", "The trajectory coordinates are out of order."));
                     // Trapezoidal integral of |residual|. Equal consecutive times add zero, and
                     // decreasing times are rejected just above.
                     integrated += (0.5 * previousValue + 0.5 * value) * (nodeTime - previousTime);
                     // The strict comparison keeps the earliest time when the maximum repeats.
-                    if (value > max) { max = value; best = nodeTime; }
+                    if (value > max) { max = value; maxTime = nodeTime; }
                     previousValue = value; previousTime = nodeTime;
                 }
                 // Checks the ratio rather than max alone, because a tiny tolerance can push
                 // max/tolerance past the double range.
                 if (!Expr.Finite(integrated) || !Expr.Finite(max / tolerance)) throw MonitorRange(context);
                 table[index + 1, 0] = Text(label); table[index + 1, 1] = units[0, row]; table[index + 1, 2] = limits[index];
-                table[index + 1, 3] = WorksheetModel.Scalar(max, residualUnit); table[index + 1, 4] = WorksheetModel.Scalar(best, timeUnit);
+                table[index + 1, 3] = WorksheetModel.Scalar(max, residualUnit); table[index + 1, 4] = WorksheetModel.Scalar(maxTime, timeUnit);
                 table[index + 1, 5] = new TNumber(max / tolerance); table[index + 1, 6] = WorksheetModel.Scalar(integrated, WorksheetModel.ProductUnit(residualUnit, timeUnit));
                 table[index + 1, 7] = Text(max > tolerance ? "exceeded" : "within_sampled_limit");
             }

@@ -84,13 +84,13 @@ namespace AdvancedDae.SMathPlugin
             // In the record written by EncodeDelay, row 1 is the one-row unit table and row 3 is
             // the knot table. Knot columns are time, then dimension states, then dimension
             // derivatives. Example: dimension 2 gives 5 columns.
-            TMatrix values = (TMatrix)record[1, 0].obj, dense = (TMatrix)record[3, 0].obj;
-            int dimension = values.GetLength(1) - 1;
-            if (values.GetLength(0) != 1 || dimension < 1 || dimension > 16 ||
+            TMatrix unitRow = (TMatrix)record[1, 0].obj, dense = (TMatrix)record[3, 0].obj;
+            int dimension = unitRow.GetLength(1) - 1;
+            if (unitRow.GetLength(0) != 1 || dimension < 1 || dimension > 16 ||
                 dense.GetLength(0) < 1 || dense.GetLength(1) != 2 * dimension + 1)
                 throw new ArgumentException("Повреждена траектория DDESolve.");
             // The coordinate must carry the axis unit. A unitless zero is also accepted.
-            WorksheetModel.RequireSame(WorksheetModel.UnitOf(raw), WorksheetModel.UnitOf(values[0, 0].obj), raw.IzZero && !raw.HasUnits, "координата DDEAt", "Ошибка размерности: ");
+            WorksheetModel.RequireSame(WorksheetModel.UnitOf(raw), WorksheetModel.UnitOf(unitRow[0, 0].obj), raw.IzZero && !raw.HasUnits, "координата DDEAt", "Ошибка размерности: ");
             double t = raw.ToDouble(), first = Real(dense[0, 0].obj, "узел DDE"), last = Real(dense[dense.GetLength(0) - 1, 0].obj, "узел DDE");
             if (t < first || t > last) throw new ArgumentException("Координата вне интервала DDESolve.");
             int lo = 0, hi = dense.GetLength(0) - 1;
@@ -102,7 +102,7 @@ namespace AdvancedDae.SMathPlugin
             MItem[] units = new MItem[dimension];
             for (int i = 0; i < dimension; i++)
             {
-                units[i] = WorksheetModel.UnitOf(values[0, i + 1].obj);
+                units[i] = WorksheetModel.UnitOf(unitRow[0, i + 1].obj);
                 double y0 = Real(dense[lo, i + 1].obj, "левое состояние DDE");
                 if (t == t0) state[i] = y0;
                 else

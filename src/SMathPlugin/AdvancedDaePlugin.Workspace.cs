@@ -149,7 +149,7 @@ namespace AdvancedDae.SMathPlugin {
 					solving = true;
 					try {
 						if(!checkOnly) return Solve(entry.Items, store, () => token.IsCancellationRequested, null);
-						var model = PrepareSolve(entry.Items, store, out double t0, out double t1, out MItem initialItem, out var settings);
+						var model = PrepareSolve(entry.Items, store, out double t0, out double t1, out _, out var settings);
 						Solver.ValidateIntegration(model.Model, t0, t1, model.Initial, settings.Solver);
 						bool timeExpired = false;
 						// The solver calls this callback to ask whether to stop. Besides

@@ -76,7 +76,7 @@ namespace AdvancedDae.SMathPlugin
         readonly MItem timeUnit;
         int parseNodes;
 
-        internal WorksheetModel(Store store, Entry[] a, Entry timeVariable, double start, MItem timeUnit, bool lowerIndex = true)
+        internal WorksheetModel(Store store, Entry[] args, Entry timeVariable, double start, MItem timeUnit, bool lowerIndex = true)
         {
             this.store = store;
             Start = start;
@@ -91,13 +91,13 @@ namespace AdvancedDae.SMathPlugin
             Entry[] initialBlock, equations;
             // Fewer than five arguments is the short form with one combined block; units come only
             // as the eighth argument.
-            if (a.Length < 5) SplitCombined(a[0], out equations, out initialBlock);
+            if (args.Length < 5) SplitCombined(args[0], out equations, out initialBlock);
             else
             {
-                equations = Block(a[0], "уравнения", false);
-                initialBlock = Block(a[1], "начальные условия", true);
+                equations = Block(args[0], "уравнения", false);
+                initialBlock = Block(args[1], "начальные условия", true);
             }
-            Entry[] unitBlock = a.Length >= 8 ? Block(a[7], "единицы", true) : new Entry[0];
+            Entry[] unitBlock = args.Length >= 8 ? Block(args[7], "единицы", true) : new Entry[0];
             foreach (Entry item in initialBlock)
             {
                 Entry[] pair = Pair(item, true);
@@ -176,14 +176,14 @@ namespace AdvancedDae.SMathPlugin
                 // When the highest derivative has no slot of its own, its value or guess goes to
                 // the derivative arrays at the slot one order lower. For example, x''(t₀) in a
                 // second-order model lands at the slot of x'.
-                bool profileMoment = index < 0 && order > 0 && order == Model.Order(state);
-                if (profileMoment) index = Model.StateIndex(state, order - 1);
+                bool storedAsLowerSlot = index < 0 && order > 0 && order == Model.Order(state);
+                if (storedAsLowerSlot) index = Model.StateIndex(state, order - 1);
                 if (index < 0) throw new ArgumentException("В модели нет переменной или производной: " + Label(state, order) + ".");
                 BaseEntry v = ReadNumber(pair[1], store, "начальное значение " + Label(state, order));
                 RequireSame(UnitOf(v), StateUnit(state, order), v.ToDouble() == 0.0 && !v.HasUnits,
                     "начальное значение " + Label(state, order));
                 bool guess = Unwrap(item).Text == "DAEGuess";
-                double?[] field = profileMoment
+                double?[] field = storedAsLowerSlot
                     ? (guess ? Initial.DerivativeGuesses : Initial.Derivatives)
                     : (guess ? Initial.Guesses : Initial.Values);
                 // Each slot takes one value and, separately, one guess; a second of either kind is
@@ -302,13 +302,13 @@ namespace AdvancedDae.SMathPlugin
         {
             name = null; order = -1;
             if (e.Type != TermType.Function || e.Text != "diff") return false;
-            int rank;
-            if ((e.ArgsCount != 2 && e.ArgsCount != 3) || !IsClock(Unwrap(e.Items[1])) || !TryReference(e.Items[0], true, out name, out rank))
+            int innerOrder;
+            if ((e.ArgsCount != 2 && e.ArgsCount != 3) || !IsClock(Unwrap(e.Items[1])) || !TryReference(e.Items[0], true, out name, out innerOrder))
                 throw new ArgumentException("Поддерживается diff(x(t),t) или diff(x(t),t,n), где x — неизвестная.");
             // The order adds to the primes on the inner reference, so diff(x'(t),t,2) has order 3,
             // and n must be 1–16. A malformed diff throws rather than being read as something
             // else.
-            order = rank + (e.ArgsCount == 2 ? 1 : ReadInt(e.Items[2], store, "порядок производной", 1, 16));
+            order = innerOrder + (e.ArgsCount == 2 ? 1 : ReadInt(e.Items[2], store, "порядок производной", 1, 16));
             return true;
         }
         bool TryReference(Entry raw, bool mustUseClock, out string name, out int order)
@@ -464,10 +464,10 @@ namespace AdvancedDae.SMathPlugin
                     (divide ? -1.0 : 1.0) * (b.Coefficients == null ? 0.0 : b.Coefficients[i]);
             return new Dimension(known, coefficients);
         }
-        static Dimension Raise(Dimension value, double order)
+        static Dimension Raise(Dimension value, double power)
         {
-            return new Dimension(Power(value.Known, order),
-                value.Coefficients == null ? null : value.Coefficients.Select(x => x * order).ToArray());
+            return new Dimension(Power(value.Known, power),
+                value.Coefficients == null ? null : value.Coefficients.Select(x => x * power).ToArray());
         }
         /// <summary>
         /// While a state still lacks a unit, it is a unit vector over pendingDimensions with known
