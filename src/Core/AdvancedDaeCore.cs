@@ -16,7 +16,7 @@ namespace AdvancedDae.Core {
         readonly BoundExpr[] initialConstraints;
         readonly BoundExpr[] algebraicResidual;
         readonly Expr[] integrationRows;
-        readonly Expr[] concealedConstraints;
+        readonly Expr[] initialConstraintExpressions;
         readonly Expr[] originalExpressions;
         readonly string[] originalVariableOrder;
         internal bool TryIdaJacobianVector(double t, double[] y, double[] yp, double cj,
@@ -78,7 +78,7 @@ namespace AdvancedDae.Core {
         public int LoweredConstraintEquation { get; private set; }
         public int ConstraintDifferentiationCount { get; private set; }
         public Expr[] IntegrationEquations { get { return (Expr[])integrationRows.Clone(); } }
-        public Expr[] InitialConstraintEquations { get { return (Expr[])concealedConstraints.Clone(); } }
+        public Expr[] InitialConstraintEquations { get { return (Expr[])initialConstraintExpressions.Clone(); } }
         internal Expr[] OriginalExpressions { get { return (Expr[])originalExpressions.Clone(); } }
         internal string[] OriginalVariableOrder { get { return (string[])originalVariableOrder.Clone(); } }
         public int EstimatedIndex { get; private set; }
@@ -121,12 +121,12 @@ namespace AdvancedDae.Core {
             }
             algebraicRows = algebraic.ToArray();
             integrationRows = (Expr[])reduced.Clone();
-            concealedConstraints = constraints.ToArray();
+            initialConstraintExpressions = constraints.ToArray();
             // These compilations depend on the offsets assigned above, so this block must stay
             // after the naming loop.
             originalResidual = original.Select(CompileBound).ToArray();
             algebraicResidual = algebraicRows.Select(row => originalResidual[row - 1]).ToArray();
-            initialConstraints = concealedConstraints.Select(CompileBound).ToArray();
+            initialConstraints = initialConstraintExpressions.Select(CompileBound).ToArray();
             var rows = new List<BoundExpr>(reduced.Select(CompileBound));
             foreach (string name in orderedNames) {
                 var item = variables[name];
@@ -188,8 +188,8 @@ namespace AdvancedDae.Core {
             int reducedRow = -1;
             // This counts order-0 unknowns. Any such unknown makes the estimate 1, and a pure ODE
             // system gives 0.
-            int highOrderUnknowns = refs.Values.Count(v => v.Order == 0);
-            int estimatedIndex = highOrderUnknowns != 0 ? 1 : 0;
+            int algebraicUnknowns = refs.Values.Count(v => v.Order == 0);
+            int estimatedIndex = algebraicUnknowns != 0 ? 1 : 0;
             int unmatched;
             // Each equation must be matched to a distinct unknown that it contains at that
             // unknown's highest order. If that fails, the only recovery is reducing one holonomic
@@ -215,7 +215,7 @@ namespace AdvancedDae.Core {
                 }
                 // Reduction requires exactly one order-0 unknown, the multiplier, and exactly one
                 // candidate constraint.
-                if (highOrderUnknowns != 1 || candidates.Count != 1)
+                if (algebraicUnknowns != 1 || candidates.Count != 1)
                     throw StructuralFailure(unmatched,
                         "Возможен высокий дифференциальный индекс. Автоматическое понижение " +
                         "применимо к одному гладкому голономному ограничению с одним множителем.");
@@ -316,22 +316,22 @@ namespace AdvancedDae.Core {
             foreach (var item in variables.Values)
                 for (int derivative = 0; derivative + 1 < item.Order; derivative++)
                     source[item.Offset + derivative] = item.Offset + derivative + 1;
-            foreach (Expr integral in integrationRows) {
-                Expr highest = integral, remainder = Expr.Number(0);
+            foreach (Expr row in integrationRows) {
+                Expr highest = row, remainder = Expr.Number(0);
                 // Accepted row shapes are x^(k) - f, f - x^(k) and -x^(k), each giving x^(k) = f
                 // (f = 0 for the unary case).
-                if (integral.Type == Expr.Kind.Binary && integral.Name == "-") {
-                    if (IsHighestDerivative(integral.Left)) { highest = integral.Left; remainder = integral.Right; }
-                    else { highest = integral.Right; remainder = integral.Left; }
+                if (row.Type == Expr.Kind.Binary && row.Name == "-") {
+                    if (IsHighestDerivative(row.Left)) { highest = row.Left; remainder = row.Right; }
+                    else { highest = row.Right; remainder = row.Left; }
                 }
-                else if (integral.Type == Expr.Kind.Unary && integral.Name == "-") { highest = integral.Left; }
+                else if (row.Type == Expr.Kind.Unary && row.Name == "-") { highest = row.Left; }
                 if (!IsHighestDerivative(highest)) return false;
                 bool implicitRhs = false;
                 // If f itself contains a highest derivative, the form is implicit and is rejected.
                 Visit(remainder, (name, order) => { if (order == variables[name].Order) implicitRhs = true; });
                 if (implicitRhs) return false;
-                Variable derivative = variables[highest.Name];
-                int target = derivative.Offset + derivative.Order - 1;
+                Variable variable = variables[highest.Name];
+                int target = variable.Offset + variable.Order - 1;
                 if (assignments[target] != null) return false;
                 assignments[target] = CompileBound(remainder);
             }

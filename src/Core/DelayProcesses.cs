@@ -63,9 +63,8 @@ namespace AdvancedDae.Core {
             int maximumSteps = 50000) {
             if (rhs == null || history == null)
                 throw new ArgumentException("Требуются правая часть и предыстория.");
-            DelayRun run = new DelayRun(rhs, history, delays, start, end, outputIntervals, relativeTolerance,
-                                        absoluteTolerances, events, cancellationRequested, maximumSteps);
-            return run.Solve();
+            return new DelayRun(rhs, history, delays, start, end, outputIntervals, relativeTolerance,
+                                absoluteTolerances, events, cancellationRequested, maximumSteps).Solve();
         }
 
         internal static double[] At(IList<double> times, IList<double[]> values,
@@ -99,7 +98,7 @@ namespace AdvancedDae.Core {
         }
 
         private sealed class DelayRun {
-            const double Machine = 2.220446049250313e-16;
+            const double Machine = Expr.Epsilon;
             readonly Func<double, double[], double[,], double[]> rhs;
             readonly Func<double, double[]> history;
             readonly Func<bool> cancelled;
@@ -322,8 +321,8 @@ namespace AdvancedDae.Core {
                 // State and result are copied, so the callback cannot alter stored knots.
                 double[] state=(double[])y.Clone();
                 // The right-hand side also sees time one double earlier for a left limit.
-                double condition=leftLimit?PreviousDouble(t):t;
-                double[] value=rhs(condition,state,delayed);
+                double evaluationTime=leftLimit?PreviousDouble(t):t;
+                double[] value=rhs(evaluationTime,state,delayed);
                 Validate(value,"правая часть",t);
                 return (double[])value.Clone();
             }
@@ -342,7 +341,7 @@ namespace AdvancedDae.Core {
                 // Each accepted step is scanned at eight equal subpoints on the Hermite curve.
                 // Sign changes that come and go within one subinterval are not seen.
                 for (int step=1; step<=8; step++) {
-                    double point=step==8?right:left+(right-left)*((double)step/8.0);
+                    double point=step==8?right:left+(right-left)*(step/8.0);
                     if (!(point>scanLeft)) continue;
                     double[] y = point==right ? last : DelayProcesses.Interpolate(left,right,first,last,firstSlope,lastSlope,point);
                     double[] f = point==right ? rightSlope : Evaluate(point,y);
@@ -428,7 +427,7 @@ namespace AdvancedDae.Core {
             private static double Roundoff(double a, double b) { return Math.Max(2e-323,8.0*Machine*Math.Max(Math.Abs(a),Math.Abs(b))); }
             private static double PreviousDouble(double value) {
                 // Zero steps down to the smallest negative subnormal.
-                if (value==0.0) return -5e-324;
+                if (value==0.0) return -double.Epsilon;
                 // One unit of the bit pattern toward lower values: down for positive numbers, away
                 // from zero for negative ones.
                 double x=BitConverter.Int64BitsToDouble(BitConverter.DoubleToInt64Bits(value)+(value>0.0?-1:1));

@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace AdvancedDae.Core {
     public static class DynamicsAnalysis {
-        private const double PencilEpsilon = 2.220446049250313e-16;
+        private const double PencilEpsilon = Expr.Epsilon;
 
         public static Solution[] BoundaryValue(Model model, double start, double end, InitialConditions guesses, Func<double[], double[], double[]> boundary, int sectionCount, SolverOptions options, double tolerance) {
             if (model == null || guesses == null || boundary == null || options == null) throw new ArgumentNullException("model, guesses, boundary or options");
@@ -41,8 +41,8 @@ namespace AdvancedDae.Core {
                 double[] previousValues = previous == null ? null : previous.Values.Last();
                 double[] previousDerivatives = previous == null ? null : previous.Derivatives.Last();
                 for (int j = 0; j < model.Size; j++) {
-                    conditions.Guesses[j] = previousValues == null ? (guesses.Values[j] ?? guesses.Guesses[j]) : (double?)previousValues[j];
-                    if (differential[j]) conditions.DerivativeGuesses[j] = previousDerivatives == null ? (guesses.Derivatives[j] ?? guesses.DerivativeGuesses[j]) : (double?)previousDerivatives[j];
+                    conditions.Guesses[j] = previousValues == null ? (guesses.Values[j] ?? guesses.Guesses[j]) : previousValues[j];
+                    if (differential[j]) conditions.DerivativeGuesses[j] = previousDerivatives == null ? (guesses.Derivatives[j] ?? guesses.DerivativeGuesses[j]) : previousDerivatives[j];
                     else if (guesses.Derivatives[j].HasValue || guesses.DerivativeGuesses[j].HasValue) throw new ArgumentException("Нельзя задавать производную алгебраического состояния в краевой задаче.");
                 }
                 // Unknowns are stored scaled: point[k*d+j] * scales[j] is differential state
@@ -52,8 +52,7 @@ namespace AdvancedDae.Core {
                 return conditions;
             };
             Solution[] lastResult = null;
-            Func<double[], double[]> residual = null;
-            residual = (double[] point) => {
+            Func<double[], double[]> residual = (double[] point) => {
                 check();
                 Solution[] result = new Solution[sectionCount];
                 for (int i = 0; i < sectionCount; i++) result[i] = Solver.Solve(model, knot(i), knot(i + 1), seed(point, i, i == 0 ? null : result[i - 1]), options);
@@ -72,8 +71,8 @@ namespace AdvancedDae.Core {
                 lastResult = result;
                 return all;
             };
-            Func<double[], double[]> tryResidual = _ => {
-                try { return residual(_); } catch (DaeSolveException ex) { sensitivityFailure = ex; return null; }
+            Func<double[], double[]> tryResidual = point => {
+                try { return residual(point); } catch (DaeSolveException ex) { sensitivityFailure = ex; return null; }
             };
             // First-knot unknowns come from the guesses, with missing ones as 0. Each interior
             // knot takes the state reached by integrating the previous section, so the first
@@ -98,16 +97,16 @@ namespace AdvancedDae.Core {
                     // Cleared per column so an earlier column's failure message is not attached to
                     // this one.
                     sensitivityFailure = null;
-                    double[] left = (double[])y.Clone(), right = (double[])y.Clone();
+                    double[] plus = (double[])y.Clone(), minus = (double[])y.Clone();
                     double perturbation = 6.055454452393343e-06 * Math.Max(1, Math.Abs(y[column]));
-                    left[column] = y[column] + perturbation;
-                    double[] leftResidual = tryResidual(left);
-                    right[column] = y[column] - perturbation;
-                    double[] rightResidual = tryResidual(right);
-                    if (leftResidual == null && rightResidual == null) throw new DaeSolveException("BVP_SENSITIVITY", start, "Не удалось оценить производную краевой системы. " + (sensitivityFailure == null ? "" : sensitivityFailure.Message));
+                    plus[column] = y[column] + perturbation;
+                    double[] plusResidual = tryResidual(plus);
+                    minus[column] = y[column] - perturbation;
+                    double[] minusResidual = tryResidual(minus);
+                    if (plusResidual == null && minusResidual == null) throw new DaeSolveException("BVP_SENSITIVITY", start, "Не удалось оценить производную краевой системы. " + (sensitivityFailure == null ? "" : sensitivityFailure.Message));
                     // Central difference when both sides integrate. If one side fails, a one-sided
                     // difference against actualResiduals at y keeps the column, at lower accuracy.
-                    for (int row = 0; row < unknowns; row++) jacobian[row, column] = leftResidual != null && rightResidual != null ? (leftResidual[row] - rightResidual[row]) / (2 * perturbation) : leftResidual != null ? (leftResidual[row] - actualResiduals[row]) / perturbation : (actualResiduals[row] - rightResidual[row]) / perturbation;
+                    for (int row = 0; row < unknowns; row++) jacobian[row, column] = plusResidual != null && minusResidual != null ? (plusResidual[row] - minusResidual[row]) / (2 * perturbation) : plusResidual != null ? (plusResidual[row] - actualResiduals[row]) / perturbation : (actualResiduals[row] - minusResidual[row]) / perturbation;
                 }
                 double[] rowScales = new double[unknowns];
                 for (int i = 0; i < unknowns; i++) for (int j = 0; j < unknowns; j++) rowScales[i] = Math.Max(rowScales[i], Math.Abs(jacobian[i, j]));
@@ -165,7 +164,7 @@ namespace AdvancedDae.Core {
             if (!Expr.Finite(time) || !Expr.Finite(tolerance) || tolerance <= 0 || tolerance >= 1 || iterations < 1) throw new ArgumentException("Некорректные время, допуск или число итераций установившегося состояния.");
             int size = model.Size;
             double[] state = (double[])initial.Clone(), yp = new double[size], residual = new double[size], trialResidual = new double[size], scales = new double[size];
-            double[,] jacobian = new double[size, size]; double[] weights = new double[size]; double[] seed = new double[size];
+            double[,] jacobian = new double[size, size]; double[] weights = new double[size]; double[] trialState = new double[size];
             model.Residual(time, state, yp, residual);
             // There are iterations+1 passes, but the last one only tests convergence before
             // breaking. So iterations bounds the number of Newton steps.
@@ -215,13 +214,13 @@ namespace AdvancedDae.Core {
                 bool accepted = false;
                 for (double damping = 1; damping >= 1.0 / 2048; damping /= 2) {
                     if (checkCancellation != null) checkCancellation();
-                    for (int i = 0; i < size; i++) seed[i] = state[i] + damping * correction[i];
-                    model.Residual(time, seed, yp, trialResidual);
+                    for (int i = 0; i < size; i++) trialState[i] = state[i] + damping * correction[i];
+                    model.Residual(time, trialState, yp, trialResidual);
                     // At damping 1 the norm must fall below 0.9999 of the current value, with a
                     // smaller required drop for shorter steps. Swapping buffers keeps residual
-                    // matched to state without re-evaluating; seed and trialResidual become
+                    // matched to state without re-evaluating; trialState and trialResidual become
                     // scratch.
-                    if (ScaledNorm(trialResidual, scales) < residualNorm * (1 - 1e-4 * damping)) { double[] tmp = state; state = seed; seed = tmp; tmp = residual; residual = trialResidual; trialResidual = tmp; accepted = true; break; }
+                    if (ScaledNorm(trialResidual, scales) < residualNorm * (1 - 1e-4 * damping)) { double[] tmp = state; state = trialState; trialState = tmp; tmp = residual; residual = trialResidual; trialResidual = tmp; accepted = true; break; }
                 }
                 if (!accepted) break;
             }
@@ -480,38 +479,38 @@ namespace AdvancedDae.Core {
             for (int i = 0; i < size; i++) { double sum = 0; for (int j = 0; j < size; j++) { matrix[i, j] /= columns[j]; sum += Math.Abs(matrix[i, j]); } matrixNorm = Math.Max(matrixNorm, sum); }
             DenseFactors factors = DenseFactors.Factor(matrix, checkCancellation); if (factors == null) return new PencilSpectrum(PencilStatus.RankUnresolved, 0, 0, null, "undetermined");
             // PencilEpsilon is the double spacing at 1.
-            double inverse = ReciprocalCondition(factors, matrixNorm, size, checkCancellation), rankTolerance = 64 * size * PencilEpsilon;
-            if (!(inverse > rankTolerance)) return new PencilSpectrum(PencilStatus.RankUnresolved, inverse, 0, null, "undetermined");
+            double reciprocalCondition = ReciprocalCondition(factors, matrixNorm, size, checkCancellation), rankTolerance = 64 * size * PencilEpsilon;
+            if (!(reciprocalCondition > rankTolerance)) return new PencilSpectrum(PencilStatus.RankUnresolved, reciprocalCondition, 0, null, "undetermined");
             int d = index.Length; double[,] reduced = new double[d, d];
             for (int column = 0; column < d; column++) {
                 if (checkCancellation != null) checkCancellation();
                 // The right-hand side is row-scaled to match. Dividing by the column scales undoes
                 // the column scaling.
                 double[] rhs = new double[size]; for (int row = 0; row < size; row++) rhs[row] = -fy[row, index[column]] / rows[row];
-                double[] solved = factors.Solve(rhs); if (solved == null) return new PencilSpectrum(PencilStatus.NumericalRange, inverse, 0, null, "undetermined");
+                double[] solved = factors.Solve(rhs); if (solved == null) return new PencilSpectrum(PencilStatus.NumericalRange, reciprocalCondition, 0, null, "undetermined");
                 for (int row = 0; row < d; row++) {
                     double value = solved[index[row]] / columns[index[row]];
-                    if (!Expr.Finite(value)) return new PencilSpectrum(PencilStatus.NumericalRange, inverse, 0, null, "undetermined");
+                    if (!Expr.Finite(value)) return new PencilSpectrum(PencilStatus.NumericalRange, reciprocalCondition, 0, null, "undetermined");
                     reduced[row, column] = value;
                 }
             }
             // Eigenvalues are those of the strongly connected diagonal blocks; only blocks of one
             // or two states are handled.
             double[,] eigen = new double[d, 2]; List<int[]> blocks = SpectralBlocks(reduced, checkCancellation);
-            if (blocks.Any(block => block.Length > 2)) return new PencilSpectrum(PencilStatus.BlockTooLarge, inverse, 0, null, "undetermined");
+            if (blocks.Any(block => block.Length > 2)) return new PencilSpectrum(PencilStatus.BlockTooLarge, reciprocalCondition, 0, null, "undetermined");
             int position = 0; bool unstable = false, undetermined = false;
             foreach (int[] block in blocks) {
                 if (checkCancellation != null) checkCancellation();
                 double scale;
-                if (!BlockEigenvalues(reduced, block, eigen, position, out scale)) return new PencilSpectrum(PencilStatus.NumericalRange, inverse, 0, null, "undetermined");
-                // Real parts within scale * rankTolerance / inverse of zero are unresolved, a band
+                if (!BlockEigenvalues(reduced, block, eigen, position, out scale)) return new PencilSpectrum(PencilStatus.NumericalRange, reciprocalCondition, 0, null, "undetermined");
+                // Real parts within scale * rankTolerance / reciprocalCondition of zero are unresolved, a band
                 // that widens as conditioning worsens. "unstable" outranks "undetermined".
-                double blockTolerance = scale * (rankTolerance / inverse);
+                double blockTolerance = scale * (rankTolerance / reciprocalCondition);
                 for (int i = position; i < position + block.Length; i++) { unstable |= eigen[i, 0] > blockTolerance; undetermined |= Math.Abs(eigen[i, 0]) <= blockTolerance; }
                 position += block.Length;
             }
             string stability = d == 0 ? "algebraic" : unstable ? "unstable" : undetermined ? "undetermined" : "stable";
-            return new PencilSpectrum(PencilStatus.Computed, inverse, size - d, eigen, stability);
+            return new PencilSpectrum(PencilStatus.Computed, reciprocalCondition, size - d, eigen, stability);
         }
 
         /// <summary>

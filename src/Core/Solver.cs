@@ -171,8 +171,7 @@ namespace AdvancedDae.Core
             options = options ?? new SolverOptions();
             // Only the options are validated here, because the state arrays were checked above.
             ValidateOptions(model, options);
-            var run = new Run(model, options, cancellationToken, SolverBackend.Managed);
-            return run.Project(t, y, yp);
+            return new Run(model, options, cancellationToken, SolverBackend.Managed).Project(t, y, yp);
         }
 
         /// <summary>
@@ -281,7 +280,7 @@ namespace AdvancedDae.Core
             /// This is the double machine epsilon, 2^−52. It is used for relative rounding bounds
             /// such as Ulp and the pivot thresholds.
             /// </summary>
-            private const double Machine = 2.220446049250313e-16;
+            private const double Machine = Expr.Epsilon;
             private static readonly double[] RadauNodes =
             {
                 0.0,
@@ -356,7 +355,7 @@ namespace AdvancedDae.Core
             /// when the extended version export reports 2. When required is true, the failure is
             /// thrown instead of returning 0.
             /// </summary>
-            internal static int BridgeVersion(double t, bool @required)
+            internal static int BridgeVersion(double t, bool required)
             {
                 try
                 {
@@ -377,28 +376,28 @@ namespace AdvancedDae.Core
                 }
                 catch (DllNotFoundException)
                 {
-                    if (@required)
+                    if (required)
                         throw new DaeSolveException("IDA_UNAVAILABLE", t,
                             "Мост advanceddae_ida для разрядности и ОС процесса не найден; установите мост или выберите TR-BDF2");
                     return 0;
                 }
                 catch (BadImageFormatException)
                 {
-                    if (@required)
+                    if (required)
                         throw new DaeSolveException("IDA_UNAVAILABLE", t,
                             "Мост SUNDIALS IDA имеет другую архитектуру процесса");
                     return 0;
                 }
                 catch (EntryPointNotFoundException)
                 {
-                    if (@required)
+                    if (required)
                         throw new DaeSolveException("IDA_ABI", t,
                             "Несовместимый файл моста SUNDIALS IDA", 0);
                     return 0;
                 }
                 catch (DaeSolveException)
                 {
-                    if (@required) throw;
+                    if (required) throw;
                     // The requested backend was unavailable; Auto can continue
                     // with the built-in solver instead of leaving Diagnostics blank.
                     return 0;
@@ -629,8 +628,7 @@ namespace AdvancedDae.Core
                     {
                         run.ThrowIfCancelled();
                         CopyState(state, derivative);
-                        int evaluations = run.diag.JacobianEvaluations + 1;
-                        run.diag.JacobianEvaluations = evaluations;
+                        run.diag.JacobianEvaluations++;
                         run.model.Jacobian(t, y, yp, cj, j);
                         for (int column = 0; column < y.Length; column++)
                         {
@@ -661,8 +659,7 @@ namespace AdvancedDae.Core
                         run.ThrowIfCancelled();
                         CopyState(state, derivative);
                         Marshal.Copy(vector, direction, 0, direction.Length);
-                        int evaluations = run.diag.JacobianEvaluations + 1;
-                        run.diag.JacobianEvaluations = evaluations;
+                        run.diag.JacobianEvaluations++;
                         if (!run.model.TryIdaJacobianVector(
                                 t, y, yp, cj, direction, r))
                         {
@@ -698,8 +695,7 @@ namespace AdvancedDae.Core
                     {
                         run.ThrowIfCancelled();
                         CopyState(state, derivative);
-                        int evaluations = run.diag.JacobianEvaluations + 1;
-                        run.diag.JacobianEvaluations = evaluations;
+                        run.diag.JacobianEvaluations++;
                         bool analytic = run.model.TryIdaBandJacobian(
                             t, y, yp, cj, upperBand, lowerBand, bandValues);
                         // Without an analytic band, the full fallback matrix is filled and only
@@ -1144,9 +1140,7 @@ namespace AdvancedDae.Core
                     case SolverBackend.RadauIIA:
                         return AdvanceRadau(t, q, next);
                     case SolverBackend.DormandPrince45:
-                        double error;
-                        Point middle;
-                        return AdvanceDormandPrince(t, q, next, false, out error, out middle);
+                        return AdvanceDormandPrince(t, q, next, false, out _, out _);
                     default:
                         return AdvanceTrBdf2(t, q, next);
                 }
@@ -1245,9 +1239,9 @@ namespace AdvancedDae.Core
 
                 // These are per-component absolute tolerances. The legacy bridge receives only
                 // element 0, which CompatibleLegacyIdaOptions requires to equal the rest.
-                var iterativeAbsolute = new double[n];
+                var absoluteTolerances = new double[n];
                 for (int i = 0; i < n; i++)
-                    iterativeAbsolute[i] = AbsoluteToleranceAt(i);
+                    absoluteTolerances[i] = AbsoluteToleranceAt(i);
 
                 IdaLinearSolver selectedLinear = SelectIdaLinearSolver(
                     bridge, out int upperBand, out int lowerBand);
@@ -1325,14 +1319,14 @@ namespace AdvancedDae.Core
                     handle = bridge == 2
                         ? IdaInterop.ad_open_ex(
                             n, t, start.Y, derivative0,
-                            opt.RelativeTolerance, iterativeAbsolute,
+                            opt.RelativeTolerance, absoluteTolerances,
                             requestedMaximumStep, opt.InitialStep, opt.MinimumStep,
                             opt.IdaMaximumOrder, selectedLinear, upperBand, lowerBand,
                             callbacks.Residual, callbacks.Jacobian, events.Length,
                             directions, callbacks.Root, out flag)
                         : IdaInterop.ad_open(
                             n, t, start.Y, derivative0,
-                            opt.RelativeTolerance, iterativeAbsolute[0],
+                            opt.RelativeTolerance, absoluteTolerances[0],
                             requestedMaximumStep,
                             callbacks.Residual, callbacks.Jacobian, events.Length,
                             directions, callbacks.Root, out flag);
@@ -1388,31 +1382,31 @@ namespace AdvancedDae.Core
                 if (!Array.Exists(differential, item => !item)) return q.D;
                 diag.NativeInitialTangentEstimated = false;
                 ThrowIfCancelled();
-                var dynamic = new double[n];
-                if (!model.TryIdaInitialTimeDerivative(t, q.Y, q.D, dynamic))
+                var residualRate = new double[n];
+                if (!model.TryIdaInitialTimeDerivative(t, q.Y, q.D, residualRate))
                     return q.D;
                 var localJacobian = new double[n, n];
                 diag.JacobianEvaluations++;
                 model.InitialJacobian(t, q.Y, q.D, localJacobian);
                 var scales = new double[n];
-                var roundoff = new double[n];
+                var rowScales = new double[n];
                 for (int i = 0; i < n; i++) scales[i] = AbsoluteToleranceAt(i);
                 for (int row = 0; row < n; row++)
                 {
                     for (int column = 0; column < n; column++)
-                        roundoff[row] = Math.Max(roundoff[row],
+                        rowScales[row] = Math.Max(rowScales[row],
                             Math.Abs(localJacobian[row, column]) * scales[column]);
                     // A Jacobian row without a finite positive weighted entry leaves the
                     // derivative unestimated.
-                    if (!(roundoff[row] > 0.0) || !Finite(roundoff[row])) return q.D;
+                    if (!(rowScales[row] > 0.0) || !Finite(rowScales[row])) return q.D;
                 }
                 try
                 {
                     diag.LinearSolves++;
-                    // This solves J·z = dynamic with the rows equilibrated by roundoff and the
+                    // This solves J·z = residualRate with the rows equilibrated by rowScales and the
                     // columns weighted by the absolute tolerances. Only the algebraic entries of
                     // the tangent are replaced.
-                    double[] algebraic = Linear(localJacobian, dynamic, roundoff, scales, n);
+                    double[] algebraic = Linear(localJacobian, residualRate, rowScales, scales, n);
                     double[] tangent = Copy(q.D);
                     for (int i = 0; i < n; i++)
                     {
@@ -1433,14 +1427,14 @@ namespace AdvancedDae.Core
                 IntPtr handle, IdaInterop interop, int version, bool denseOutput,
                 double t, double end, Point q, bool[] directedInitialRoots)
             {
-                var native = new int[events.Length];
-                double double_start = t;
+                var rootsFound = new int[events.Length];
+                double startTime = t;
                 Point start = q;
                 double span = end - t;
                 long calls = 0;
                 int flag = 0;
-                double observedMinimum = double_start;
-                double integratorTime = double_start;
+                double observedMinimum = startTime;
+                double integratorTime = startTime;
                 // In dense-output mode the stop is set once at end and outputs are interpolated.
                 // Otherwise the stop is moved to each output target.
                 if (denseOutput)
@@ -1451,7 +1445,7 @@ namespace AdvancedDae.Core
                 for (int output = 1; output <= opt.OutputIntervals; output++)
                 {
                     ThrowIfCancelled();
-                    double target = NextOutputTarget(double_start, span, end, output);
+                    double target = NextOutputTarget(startTime, span, end, output);
                     if (target <= observedMinimum)
                         throw new DaeSolveException("STEP_UNDERFLOW", observedMinimum,
                             "Выходные моменты неразличимы с точностью double");
@@ -1471,8 +1465,7 @@ namespace AdvancedDae.Core
                             throw new DaeSolveException("STEP_LIMIT", t,
                                 "Достигнут предел вызовов SUNDIALS IDA");
                         double[] y = new double[n], yp = new double[n];
-                        double reached;
-                        flag = IdaInterop.ad_step(handle, stop, out reached, y, yp, native);
+                        flag = IdaInterop.ad_step(handle, stop, out double reached, y, yp, rootsFound);
                         interop.Rethrow();
                         if (flag < 0) throw IdaError(flag,
                             flag == IdaInterop.TimeNotReachedCode || !Finite(reached) || reached < t
@@ -1522,10 +1515,10 @@ namespace AdvancedDae.Core
                         Point following = new Point(y, yp);
                         // The first return past the start settles the directed events that were
                         // zero there.
-                        if (directedInitialRoots != null && reached > double_start)
+                        if (directedInitialRoots != null && reached > startTime)
                         {
                             CheckIdaInitialDirections(
-                                handle, denseOutput, double_start, start,
+                                handle, denseOutput, startTime, start,
                                 reached, following, directedInitialRoots);
                             directedInitialRoots = null;
                             if (diag.StoppedOnEvent) return Finish();
@@ -1536,12 +1529,12 @@ namespace AdvancedDae.Core
                         t = reached;
                         if (flag == IdaInterop.RootFoundCode)
                         {
-                            for (int i = 0; i < native.Length; i++)
+                            for (int i = 0; i < rootsFound.Length; i++)
                             {
-                                if (native[i] == 0) continue;
+                                if (rootsFound[i] == 0) continue;
                                 // At the start time, a root already recorded by the undirected
                                 // start check is not added twice.
-                                if (t != double_start || !hits.Exists(
+                                if (t != startTime || !hits.Exists(
                                         hit => hit.EventIndex == i))
                                 {
                                     if (directedInitialRoots != null)
@@ -1575,7 +1568,7 @@ namespace AdvancedDae.Core
                         Save(target, point);
                     }
                     if (diag.StoppedOnEvent && (output == opt.OutputIntervals ||
-                        NextOutputTarget(double_start, span, end, output + 1) >= t))
+                        NextOutputTarget(startTime, span, end, output + 1) >= t))
                     {
                         if (times[times.Count - 1] != t) Save(t, q);
                         return Finish();
@@ -1601,12 +1594,12 @@ namespace AdvancedDae.Core
                     Point state = following;
                     if (at < next)
                     {
-                        var y = new double[n];
-                        var y2 = new double[n];
-                        int flag = IdaInterop.ad_sample(handle, at, y, y2);
+                        var sampledY = new double[n];
+                        var sampledYp = new double[n];
+                        int flag = IdaInterop.ad_sample(handle, at, sampledY, sampledYp);
                         if (flag != IdaInterop.SuccessCode)
                             throw IdaError(flag, at, false);
-                        state = new Point(y, y2);
+                        state = new Point(sampledY, sampledYp);
                     }
                     bool unresolved = false;
                     for (int i = 0; i < pending.Length; i++)
@@ -1793,8 +1786,8 @@ namespace AdvancedDae.Core
                 // Row 6 of RkStageWeights holds the fifth-order solution weights, so after the
                 // loop stageY is the accepted state and the last stage is its derivative
                 // (first-same-as-last).
-                double[] accepted = stageDerivatives[stageDerivatives.Length - 1];
-                var acceptedPoint = new Point(stageY, accepted);
+                double[] acceptedDerivative = stageDerivatives[stageDerivatives.Length - 1];
+                var acceptedPoint = new Point(stageY, acceptedDerivative);
                 error = 0.0;
                 middle = null;
                 if (!dense) return acceptedPoint;
@@ -1813,7 +1806,7 @@ namespace AdvancedDae.Core
                         Math.Abs(dt * errorRate) /
                         Tolerance(i, start.Y[i], stageY[i]));
                     dense5[i] = Solution.Hermite(start.Y[i], stageY[i],
-                        start.D[i], accepted[i], dt, 0.5) + dt * correction / 16.0;
+                        start.D[i], acceptedDerivative[i], dt, 0.5) + dt * correction / 16.0;
                     if (!Finite(dense5[i])) throw new Failure(false, i + 1);
                 }
                 // The midpoint costs one more right-side call and can only raise the error, so it
@@ -2054,8 +2047,8 @@ namespace AdvancedDae.Core
                 var constraintY = new double[extra, n];
                 var constraintYp = new double[extra, n];
                 var stateScale = new double[n];
-                var residualScale = new double[n];
-                var step = new double[free.Count];
+                var derivativeScale = new double[n];
+                var columnScale = new double[free.Count];
                 var rowScale = new double[rows];
                 var oldValue = new double[free.Count];
                 // The damping persists across iterations. It shrinks by ×0.2 (not below 1e-14)
@@ -2095,7 +2088,7 @@ namespace AdvancedDae.Core
                         // Column scales are the value tolerance for states and the derivative
                         // tolerance for derivatives, so the proposal is in tolerance units.
                         stateScale[i] = Tolerance(i, y[i], y[i]);
-                        residualScale[i] = Tolerance(i, yp[i], yp[i], true);
+                        derivativeScale[i] = Tolerance(i, yp[i], yp[i], true);
                     }
                     for (int row = 0; row < rows; row++)
                     {
@@ -2109,7 +2102,7 @@ namespace AdvancedDae.Core
                                         Math.Abs(fy[row, column]) * stateScale[column]);
                                 if (differential[column] && Finite(fyp[row, column]))
                                     rowCondition = Math.Max(rowCondition,
-                                        Math.Abs(fyp[row, column]) * residualScale[column]);
+                                        Math.Abs(fyp[row, column]) * derivativeScale[column]);
                             }
                             if (opt.ResidualScales != null)
                             {
@@ -2131,7 +2124,7 @@ namespace AdvancedDae.Core
                     {
                         InitialVariable variable = free[column];
                         int component = variable.Component;
-                        step[column] = variable.Derivative ? residualScale[component] : stateScale[component];
+                        columnScale[column] = variable.Derivative ? derivativeScale[component] : stateScale[component];
                         oldValue[column] = variable.Get(y, yp);
                         for (int row = 0; row < n; row++)
                         {
@@ -2150,7 +2143,7 @@ namespace AdvancedDae.Core
                     if (Scaled(r, rowScale, out int worst) <= 0.1)
                     {
                         if (!finiteJacobian) throw InitialFailure(t, worst);
-                        diag.InitialJacobianRank = InitialRank(aug, rowScale, step);
+                        diag.InitialJacobianRank = InitialRank(aug, rowScale, columnScale);
                         return;
                     }
                     // Without free variables or with a non-finite Jacobian the
@@ -2161,9 +2154,9 @@ namespace AdvancedDae.Core
                     for (int retry = 0; retry < 8 && !improved; retry++)
                     {
                         diag.LinearSolves++;
-                        // The proposal is in scaled units and is multiplied by step[i] when
+                        // The proposal is in scaled units and is multiplied by columnScale[i] when
                         // applied.
-                        double[] proposal = LeastSquares(aug, r, rowScale, step, lambda);
+                        double[] proposal = LeastSquares(aug, r, rowScale, columnScale, lambda);
                         if (proposal != null)
                         {
                             // Backtracking runs from the full step down to 1/128 (0.0078125),
@@ -2171,7 +2164,7 @@ namespace AdvancedDae.Core
                             for (double alpha = 1.0; alpha >= 0.0078125; alpha *= 0.5)
                             {
                                 for (int i = 0; i < free.Count; i++)
-                                    free[i].Set(y, yp, oldValue[i] + alpha * step[i] * proposal[i]);
+                                    free[i].Set(y, yp, oldValue[i] + alpha * columnScale[i] * proposal[i]);
                                 evaluate(trial);
                                 double next = Norm(trial, rowScale);
                                 // A step is accepted only on a sufficient decrease of 1e-5·alpha
@@ -2448,12 +2441,12 @@ namespace AdvancedDae.Core
             {
                 var b = new double[n, n];
                 var x = new double[n];
-                // column[] follows the row swaps, so column[i] is the original equation of pivot
+                // originalRow[] follows the row swaps, so originalRow[i] is the original equation of pivot
                 // row i. Failures report that equation 1-based.
-                var column = new int[n];
+                var originalRow = new int[n];
                 for (int i = 0; i < n; i++)
                 {
-                    column[i] = i;
+                    originalRow[i] = i;
                     x[i] = -r[i] / scales[i];
                     // Solves in scaled unknowns: the matrix becomes diag(1/scales)·a·diag(weights)
                     // and the right side −r/scales. Callers multiply the result by weights to get
@@ -2471,7 +2464,7 @@ namespace AdvancedDae.Core
                     // meaningful. With n = 10 it is 32·10·2.2e-16 ≈ 7.1e-14; a pivot at or below
                     // it is reported as singular.
                     if (!(Math.Abs(b[p, k]) > 32.0 * n * Machine))
-                        throw new Failure(true, column[p] + 1);
+                        throw new Failure(true, originalRow[p] + 1);
                     if (p != k)
                     {
                         for (int j = k; j < n; j++)
@@ -2479,7 +2472,7 @@ namespace AdvancedDae.Core
                             double value = b[k, j]; b[k, j] = b[p, j]; b[p, j] = value;
                         }
                         double right = x[k]; x[k] = x[p]; x[p] = right;
-                        int index = column[k]; column[k] = column[p]; column[p] = index;
+                        int index = originalRow[k]; originalRow[k] = originalRow[p]; originalRow[p] = index;
                     }
                     for (int i = k + 1; i < n; i++)
                     {
@@ -2492,7 +2485,7 @@ namespace AdvancedDae.Core
                 {
                     for (int j = i + 1; j < n; j++) x[i] -= b[i, j] * x[j];
                     x[i] /= b[i, i];
-                    if (!Finite(x[i])) throw new Failure(false, column[i] + 1);
+                    if (!Finite(x[i])) throw new Failure(false, originalRow[i] + 1);
                 }
                 return x;
             }
@@ -2589,8 +2582,7 @@ namespace AdvancedDae.Core
                 }
                 for (int i = 0; i < constraints.Length; i++)
                 {
-                    double scale = scales[i];
-                    double normalized = Math.Abs(constraints[i]) / scale;
+                    double normalized = Math.Abs(constraints[i]) / scales[i];
                     diag.MaxConstraintResidual = Math.Max(
                         diag.MaxConstraintResidual, Math.Abs(constraints[i]));
                     diag.MaxNormalizedConstraint = Math.Max(
@@ -2686,16 +2678,16 @@ namespace AdvancedDae.Core
                 double result = 0.0;
                 for (int j = 0; j < n; j++)
                 {
-                    double coordinate = opt.StateScales == null ?
+                    double stateScale = opt.StateScales == null ?
                         1.0 : opt.StateScales[j];
                     if (Finite(fy[row, j]))
                         result = Math.Max(result,
                             Math.Abs(fy[row, j]) * Math.Max(
-                                coordinate, Math.Abs(y[j])));
+                                stateScale, Math.Abs(y[j])));
                     if (fyp != null && differential[j] && Finite(fyp[row, j]))
                         result = Math.Max(result,
                             Math.Abs(fyp[row, j]) * Math.Max(
-                                coordinate, Math.Abs(yp[j])));
+                                stateScale, Math.Abs(yp[j])));
                 }
                 // An infinite bound becomes MaxValue so the later division stays finite. A zero or
                 // NaN bound falls back to |value|, which normalizes the residual to 1, or to 1

@@ -9,7 +9,7 @@ namespace AdvancedDae.Core
         Dense,
         /// <summary>SPGMR (matrix-free Krylov) linear solver.</summary>
         Gmres,
-        /// <summary>SPBCG (BiCG Stab) — alternative Krylov method.</summary>
+        /// <summary>SPBCGS (BiCGStab) — alternative Krylov method.</summary>
         BiCgStab,
     }
 
